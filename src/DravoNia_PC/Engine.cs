@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace SelnoLia {
 public sealed class Engine : IDisposable {
+    sealed class Candidate { public BackupJob Job; public string File, Relative; public long WriteTicks, Length; public DateTime StableSince; }
     private readonly Store store; private Thread thread, transferThread, secondTransferThread;
     public volatile string Activity = "Připraveno", LastError = "";
     public readonly ConcurrentDictionary<string, string> JobStatus = new ConcurrentDictionary<string, string>();
