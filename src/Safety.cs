@@ -35,7 +35,7 @@ namespace SelnoLia {
                 if (d.Kind=="rclone") { if (!Regex.IsMatch(d.Root,"^[A-Za-z0-9_-]{2,}:")) throw new InvalidDataException("Zadejte pojmenovaný rclone cíl, např. onedrive:SelnoLia (název min. 2 znaky).");
                     if (d.Root.Contains("\\") || d.Root.Split('/').Any(x=>x==".."||x==".")) throw new InvalidDataException("V cestě rclone použijte / a vynechte ..");
                     if (!File.Exists(d.RcloneExe) || !File.Exists(d.ConfigFile)) throw new InvalidDataException("Chybí rclone.exe nebo šifrovaný konfigurační soubor.");
-                    using (var r=new StreamReader(d.ConfigFile)) if (r.ReadLine()!="RCLONE_ENCRYPT_V0:") throw new InvalidDataException("Nejdřív zašifrujte rclone konfiguraci pomocí rclone config → s (Set configuration password).");
+                    if (File.ReadLines(d.ConfigFile).FirstOrDefault(l=>l.Trim().Length>0 && !l.StartsWith("#"))!="RCLONE_ENCRYPT_V0:") throw new InvalidDataException("Nejdřív zašifrujte rclone konfiguraci pomocí rclone config → s (Set configuration password).");
                     if (string.IsNullOrEmpty(d.ProtectedPassword)) throw new InvalidDataException("Vyplňte heslo šifrované rclone konfigurace.");
                     continue;
                 } throw new InvalidDataException("Neznámý adaptér.");

@@ -237,7 +237,7 @@ namespace SelnoLia
         public void Run(string[] args, Func<bool> cancelled)
         {
             if (!File.Exists(target.ConfigFile)) throw new IOException("Chybí rclone konfigurace.");
-            using (var reader=new StreamReader(target.ConfigFile)) { if (reader.ReadLine()!="RCLONE_ENCRYPT_V0:") throw new IOException("rclone konfigurace musí být šifrovaná."); }
+            if (File.ReadLines(target.ConfigFile).FirstOrDefault(l=>l.Trim().Length>0 && !l.StartsWith("#"))!="RCLONE_ENCRYPT_V0:") throw new IOException("rclone konfigurace musí být šifrovaná.");
             var all=args.Concat(new[]{"--config",target.ConfigFile,"--ask-password=false","--retries","1","--low-level-retries","2","--contimeout","15s","--timeout","60s","--log-level","ERROR"});
             var startInfo=new ProcessStartInfo(target.RcloneExe,string.Join(" ",all.Select(Quote))){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};
             foreach (var key in startInfo.EnvironmentVariables.Keys.Cast<string>().Where(x=>x.StartsWith("RCLONE_",StringComparison.OrdinalIgnoreCase)).ToList()) startInfo.EnvironmentVariables.Remove(key);
