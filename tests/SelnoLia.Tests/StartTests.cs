@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
+// Windows Forms state (open forms, appearance) is shared by the whole process: test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 namespace SelnoLia.Tests {
     public class StartTests {
         [Fact]
