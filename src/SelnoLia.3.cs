@@ -119,7 +119,7 @@ public sealed class ServiceCoordinator : IDisposable {
 					}
 					foreach (var rule in settings.SyncRules.Where(r => r.Enabled)) {
 						string status = "";
-						bool running = sync != null && sync.Status.TryGetValue(rule.Id, out status);
+						bool running = sync != null && rule.TargetIds.Any(id => sync.Status.TryGetValue(rule.Id + "-" + id, out status));
 						if (!running && virtualFiles != null) running = virtualFiles.Status.TryGetValue(rule.Id, out status);
 						if (!running) status = "Čekám na první kontrolu synchronizace";
 						localActivity.Add(new { localId = "watch-sync:" + rule.Id, name = rule.Name,

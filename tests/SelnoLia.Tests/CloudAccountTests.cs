@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Xunit;
+namespace SelnoLia.Tests {
+    public class CloudAccountTests {
+        static string NewDir(string name) { var d = Path.Combine(Path.GetTempPath(), "selnolia-h2-" + name + "-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
+        static IEnumerable<Control> All(Control c) { foreach (Control child in c.Controls) { yield return child; foreach (var x in All(child)) yield return x; } }
+        static T Private<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
+        // Ui.Button keeps its action in Tag; the dialogs' async handlers finish on the WinForms context, so pump until done.
+        static void Press(Control form, string text) { ((Action)All(form).OfType<Button>().First(b => b.Text == text).Tag)(); }
+        static void Pump(Func<bool> done) { for (var until = DateTime.UtcNow.AddSeconds(30); !done(); System.Threading.Thread.Sleep(10)) { Assert.True(DateTime.UtcNow < until, "Dialog neskončil včas; otevřeno: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.Text))); Application.DoEvents(); } }
+
+        [Fact]
+        public void Job2_ConnectCloudByPasswordSavesProtectedSessionAndShowsWrongPassword() {
+            using (var server = new TestServer()) {
+                var store = new Store(NewDir("profile")); string wrong = null; int shown = 0;
+                using (var engine = new Engine(store)) using (var sync = new SyncEngine(store)) using (var form = new MainForm(store, engine, sync, true)) {
+                    form.PresentConnectionDialog = (dialog, owner) => {
+                        shown++; var status = Private<Label>(dialog, "status"); var before = status.Text;
+                        Private<TextBox>(dialog, "server").Text = server.Url; Press(dialog, "Přihlásit uživatelským jménem a heslem");
+                        Private<TextBox>(dialog, "login").Text = server.User; Private<TextBox>(dialog, "password").Text = "spatne-heslo";
+                        Press(dialog, "Přihlásit se"); Pump(() => status.Text != before); wrong = status.Text;
+                        Private<TextBox>(dialog, "password").Text = server.Password; Press(dialog, "Přihlásit se"); Pump(() => dialog.DialogResult == DialogResult.OK);
+                        return dialog.DialogResult;
+                    };
+                    form.ConnectCloud();
+                    Assert.Equal("Nesprávné uživatelské jméno nebo heslo.", wrong);
+                    var saved = store.GetSettings().CloudConnection; var session = Safety.Unprotect(saved.ProtectedSession);
+                    Assert.Equal(server.User, saved.LoginName); Assert.Equal("", saved.ProtectedLoginPassword); Assert.Matches("^[a-f0-9]{32}$", saved.CloudWorkspaceId);
+                    Assert.DoesNotContain(session, File.ReadAllText(Path.Combine(store.Root, "settings.json")));
+                    Assert.Equal(server.User, new CloudClient(saved).Me().username);
+                    form.ConnectCloud(); // Propojit / obnovit účet: the same account again, against the saved workspace
+                    Assert.Equal(2, shown); Assert.NotEqual(session, Safety.Unprotect(store.GetSettings().CloudConnection.ProtectedSession));
+                }
+            }
+        }
+
+        [Fact]
+        public void Job3_PairingConfirmedOnTheWebPageGivesTheDesktopASession() {
+            using (var server = new TestServer()) {
+                var desktop = new Destination { ServerUrl = server.Url }; var api = new CloudClient(desktop);
+                var start = api.PairStart(); var code = CloudClient.Text(start, "code"); var secret = CloudClient.Text(start, "secret");
+                Assert.Equal("", CloudClient.Text(api.PairPoll(secret), "session"));
+                // The user, signed in on the web, opens the page the desktop opened and confirms.
+                var web = new CookieContainer(); Http(server.Url + "/api/login", web, "{\"username\":\"" + server.User + "\",\"password\":\"" + server.Password + "\"}", "application/json");
+                var page = Http(server.Url + "/desktop-connect?code=" + Uri.EscapeDataString(code), web, null, null);
+                var form = string.Join("&", Regex.Matches(page, "name=(\\w+) value=\"?([^\" >]*)").Cast<Match>().Select(m => m.Groups[1].Value + "=" + Uri.EscapeDataString(m.Groups[2].Value)));
+                Assert.Contains("csrf=", form);
+                Assert.Contains("propojená", Http(server.Url + "/desktop-connect", web, form, "application/x-www-form-urlencoded"));
+                var session = CloudClient.Text(api.PairPoll(secret), "session"); Assert.NotEqual("", session);
+                api.AcceptDesktopSession(session);
+                Assert.Equal(session, Safety.Unprotect(desktop.ProtectedSession));
+                Assert.Equal(server.User, api.Me().username);
+                Assert.Equal(404, Assert.Throws<CloudException>(() => api.PairPoll(secret)).Status);
+            }
+        }
+        static string Http(string url, CookieContainer cookies, string body, string type) {
+            var r = (HttpWebRequest)WebRequest.Create(url); r.CookieContainer = cookies;
+            if (body != null) { r.Method = "POST"; r.ContentType = type; var b = Encoding.UTF8.GetBytes(body); using (var s = r.GetRequestStream()) s.Write(b, 0, b.Length); }
+            using (var response = r.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) return reader.ReadToEnd();
+        }
+
+        [Fact]
+        public void Job4_CloudStorageSignInFolderNewFolderAndVerify() {
+            using (var server = new TestServer()) {
+                Destination result;
+                using (var dialog = new TargetDialog(new Destination())) {
+                    Private<TextBox>(dialog, "server").Text = server.Url; Private<TextBox>(dialog, "login").Text = server.User; Private<TextBox>(dialog, "password").Text = server.Password;
+                    var accounts = Private<ComboBox>(dialog, "accounts"); var status = Private<Label>(dialog, "status");
+                    // The modal pickers run their own loops: a timer answers them as the user would (and closes any error box).
+                    var steps = new List<string>(); var timer = new Timer { Interval = 50 }; var earlier = Application.OpenForms.Cast<Form>().ToList();
+                    timer.Tick += (s, e) => {
+                        var input = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Nová složka");
+                        var picker = Application.OpenForms.OfType<CloudFolderDialog>().FirstOrDefault(); var other = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != dialog && f != input && f != picker && f.Visible && !earlier.Contains(f));
+                        if (other != null) { steps.Add("unexpected: " + string.Join(" ", All(other).Select(c => c.Text))); other.Close(); }
+                        else if (input != null && !steps.Contains("name")) { steps.Add("name"); All(input).OfType<TextBox>().First().Text = "Projekty 2024"; input.BeginInvoke((Action)(() => Press(input, "Uložit"))); }
+                        else if (picker != null && !steps.Contains("create")) { steps.Add("create"); picker.BeginInvoke((Action)(() => Press(picker, "Nová složka"))); }
+                        else if (picker != null && steps.Contains("name") && !steps.Contains("use")) { steps.Add("use"); picker.BeginInvoke((Action)(() => Press(picker, "Použít vybranou složku"))); }
+                    };
+                    timer.Start();
+                    Press(dialog, "Přihlásit / obnovit účty"); Pump(() => status.Text.StartsWith("Přihlášení potvrzeno") || steps.Count > 0); Assert.Empty(steps);
+                    Assert.Equal(new[] { TestServer.StorageName + " · DravoNia", TestServer.OtherStorageName + " · DravoNia" }, accounts.Items.Cast<object>().Select(x => x.ToString()));
+                    accounts.SelectedIndex = 1;
+                    Press(dialog, "Vybrat složku…"); Pump(() => steps.Contains("use") && Private<TextBox>(dialog, "root").Text != "" || steps.Any(x => x.StartsWith("unexpected"))); timer.Dispose();
+                    Assert.Equal(new[] { "create", "name", "use" }, steps);
+                    Assert.Equal("DravoNia\\Projekty 2024", Private<TextBox>(dialog, "root").Text);
+                    Press(dialog, "Uložit"); result = dialog.Result;
+                }
+                var folder = new CloudClient(result).Files().Single(f => f.id == result.Root);
+                Assert.Equal(new[] { "Projekty 2024", "folder", "" }, new[] { folder.name, folder.kind, folder.parent });
+                Assert.Equal(server.OtherStorageId, result.CloudAccountId);
+                Transports.Test(Json.Clone(result), NewDir("probes")); // Ověřit připojení
+                var probe = new CloudClient(result).Files().Single(f => f.kind == "file");
+                Assert.True(probe.ready && probe.trashed && probe.account_id == server.OtherStorageId);
+                Assert.Equal("_connection-tests", new CloudClient(result).Files().Single(f => f.id == probe.parent).name);
+            }
+        }
+    
+        [Theory]
+        [InlineData("https://cloud.example", true)]
+        [InlineData("https://cloud.example:8443/", true)]
+        [InlineData("http://127.0.0.1:8085", true)]
+        [InlineData("http://localhost:8085", true)]
+        [InlineData("http://cloud.example", false)]
+        [InlineData("http://192.168.1.10", false)]
+        [InlineData("ftp://cloud.example", false)]
+        [InlineData("https://jan:heslo@cloud.example", false)]
+        [InlineData("https://cloud.example/slozka", false)]
+        [InlineData("https://cloud.example/?x=1", false)]
+        [InlineData("cloud.example", false)]
+        [InlineData("", false)]
+        public void ValidateOriginAcceptsHttpsAndLoopbackHttpOnly(string text, bool ok) {
+            if (ok) Assert.Equal(text.TrimEnd('/'), CloudClient.ValidateOrigin(text).GetLeftPart(UriPartial.Authority));
+            else Assert.Throws<InvalidDataException>(() => CloudClient.ValidateOrigin(text));
+        }
+
+        [Fact]
+        public void VisibleOnlyBelowTheRootWithNothingTrashedOnThePath() {
+            var root = new CloudFile { id = "r", parent = "" }; var mid = new CloudFile { id = "m", parent = "r", trashed = true }; var file = new CloudFile { id = "f", parent = "m" }; var outside = new CloudFile { id = "o", parent = "" };
+            var files = new List<CloudFile> { root, mid, file, outside };
+            Assert.False(CloudClient.Visible(file, files, "r"));
+            mid.trashed = false; Assert.True(CloudClient.Visible(file, files, "r")); Assert.True(CloudClient.Visible(root, files, "r"));
+            Assert.False(CloudClient.Visible(outside, files, "r")); Assert.False(CloudClient.Visible(file, files, "o"));
+            root.trashed = true; Assert.False(CloudClient.Visible(file, files, "r"));
+        }
+
+        [Theory]
+        [InlineData("0123456789abcdef0123456789abcdef", true)]
+        [InlineData("0123456789ABCDEF0123456789ABCDEF", false)]
+        [InlineData("0123456789abcdef", false)]
+        [InlineData("../0123456789abcdef0123456789abcd", false)]
+        [InlineData(null, false)]
+        public void IdAcceptsOnly32LowercaseHex(string id, bool ok) {
+            if (ok) Assert.Equal(id, CloudClient.Id(id)); else Assert.Throws<InvalidDataException>(() => CloudClient.Id(id));
+        }
+
+        [Fact]
+        public void ExpiredSessionSignsInAgainOnlyWithAKeptPassword() {
+            using (var server = new TestServer()) {
+                var kept = server.SignedIn(true); Assert.Equal(server.Password, Safety.Unprotect(kept.ProtectedLoginPassword));
+                kept.ProtectedSession = Safety.Protect("vyprselo");
+                var id = new CloudClient(kept).CreateFolder("", "Po obnovení");
+                Assert.NotEqual("vyprselo", Safety.Unprotect(kept.ProtectedSession)); Assert.Contains(new CloudClient(kept).Files(), f => f.id == id);
+                var plain = server.SignedIn(); Assert.Equal("", plain.ProtectedLoginPassword); plain.ProtectedSession = Safety.Protect("vyprselo");
+                var e = Assert.Throws<CloudException>(() => new CloudClient(plain).Files());
+                Assert.Equal(401, e.Status); Assert.Equal("Přihlášení vypršelo. Přihlaste se znovu.", e.Message);
+            }
+        }
+    }
+}
