@@ -52,8 +52,9 @@ namespace SelnoLia {
             }
             if (cp.Complete && File.Exists(whole) && new FileInfo(whole).Length == cp.Size && Safety.Hash(whole) == cp.Hash) return whole;
             int count = (int)((cp.Size + cp.ChunkSize - 1) / cp.ChunkSize); long done = 0;
+            Func<int,string> partPath = i => Path.Combine(dir, "part-" + i.ToString("D6") + ".bin"); Action clear = () => { foreach (var old in Directory.GetFiles(dir, "part-*.bin")) File.Delete(old); };
             for (int i = 0; i < count; i++) {
-                string part = Path.Combine(dir, "part-" + i.ToString("D6") + ".bin"); long from = (long)i * cp.ChunkSize, length = Math.Min(cp.ChunkSize, cp.Size - from);
+                string part = partPath(i); long from = (long)i * cp.ChunkSize, length = Math.Min(cp.ChunkSize, cp.Size - from);
                 if (i < cp.Parts.Count && File.Exists(part) && new FileInfo(part).Length == length && VerifiedDownloads.Hash(File.ReadAllBytes(part)) == cp.Parts[i]) { done += length; if (progress != null) progress(done, cp.Size); continue; }
                 if (stop()) throw new OperationCanceledException();
                 if (cp.Parts.Count > i) cp.Parts.RemoveRange(i, cp.Parts.Count - i);
@@ -62,21 +63,23 @@ namespace SelnoLia {
                 File.WriteAllBytes(part, bytes); cp.Parts.Add(VerifiedDownloads.Hash(bytes)); Json.Atomic(state, cp); done += length; if (progress != null) progress(done, cp.Size);
             }
             var temp = whole + ".new";
-            using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write)) for (int i = 0; i < count; i++) { var bytes = File.ReadAllBytes(Path.Combine(dir, "part-" + i.ToString("D6") + ".bin")); if (VerifiedDownloads.Hash(bytes) != cp.Parts[i]) throw new IOException("Uložená část se změnila. Stažení začne znovu."); output.Write(bytes, 0, bytes.Length); }
-            try { VerifiedDownloads.Verify(temp, file); } catch { File.Delete(temp); foreach (var old in Directory.GetFiles(dir, "part-*.bin")) File.Delete(old); cp.Parts.Clear(); Json.Atomic(state, cp); throw; }
+            using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write)) for (int i = 0; i < count; i++) { var bytes = File.ReadAllBytes(partPath(i)); if (VerifiedDownloads.Hash(bytes) != cp.Parts[i]) throw new IOException("Uložená část se změnila. Stažení začne znovu."); output.Write(bytes, 0, bytes.Length); }
+            try { VerifiedDownloads.Verify(temp, file); } catch { File.Delete(temp); clear(); cp.Parts.Clear(); Json.Atomic(state, cp); throw; }
             if (File.Exists(whole)) File.Delete(whole); File.Move(temp, whole);
-            cp.Complete = true; cp.Hash = Safety.Hash(whole); Json.Atomic(state, cp); foreach (var old in Directory.GetFiles(dir, "part-*.bin")) File.Delete(old);
+            cp.Complete = true; cp.Hash = VerifiedDownloads.FullFingerprint(file) ? file.fingerprint.Substring(0, 64) : Safety.Hash(whole); Json.Atomic(state, cp); clear();
             return whole;
         }
         public void AbortPending() { List<HttpWebRequest> all; lock (gate) all = pending.ToList(); foreach (var r in all) r.Abort(); }
         public CloudMe Me() { var me = Read<CloudMe>("/api/me"); csrf = me.csrf; if (me.chunkSize > 0) chunkSize = me.chunkSize; if (!string.IsNullOrEmpty(me.workspaceId)) target.CloudWorkspaceId = me.workspaceId; return me; }
         public void Login(string user, string secret, bool keep) {
-            var answer = Json.Decode<Dictionary<string,object>>(Encoding.UTF8.GetString(Request("POST", "/api/login", Encoding.UTF8.GetBytes(Json.Encode(new { username = user, password = secret })), "application/json", 100000, -1, -1, null, null, null, null)));
+            var answer = Post("/api/login", new { username = user, password = secret });
             target.ProtectedSession = Safety.Protect(Text(answer, "session")); target.LoginName = user; target.ProtectedLoginPassword = keep ? Safety.Protect(secret) : ""; csrf = null;
         }
-        public Dictionary<string,object> PairStart() { return Json.Decode<Dictionary<string,object>>(Encoding.UTF8.GetString(Request("POST", "/api/desktop/pair", Encoding.UTF8.GetBytes("{}"), "application/json", 100000, -1, -1, null, null, null, null))); }
-        public Dictionary<string,object> PairPoll(string secret) { return Json.Decode<Dictionary<string,object>>(Encoding.UTF8.GetString(Request("POST", "/api/desktop/pair/poll", Encoding.UTF8.GetBytes(Json.Encode(new { secret })), "application/json", 100000, -1, -1, null, null, null, null))); }
+        public Dictionary<string,object> PairStart() { return Post("/api/desktop/pair", new { }); }
+        public Dictionary<string,object> PairPoll(string secret) { return Post("/api/desktop/pair/poll", new { secret }); }
         public void AcceptDesktopSession(string session) { if (string.IsNullOrEmpty(session)) throw new IOException("Server nepotvrdil propojení."); target.ProtectedSession = Safety.Protect(session); target.ProtectedLoginPassword = ""; csrf = null; }
+        // Sign-in and pairing: straight to the server, without the csrf look-up and the sign-in again of Fetch.
+        Dictionary<string,object> Post(string path, object body) { return Json.Decode<Dictionary<string,object>>(Encoding.UTF8.GetString(Request("POST", path, Encoding.UTF8.GetBytes(Json.Encode(body)), "application/json", 100000, -1, -1, null, null, null, null))); }
         byte[] Send(string method, string path, byte[] body, string type, int timeout) { return Fetch(path, -1, -1, null, null, null, null, method, body, type, timeout); }
         byte[] Fetch(string path, long from, long length, string etag, string local, Func<bool> cancel, Action<long,long> progress, string method = "GET", byte[] body = null, string type = null, int timeout = 100000) {
             for (int attempt = 0; ; attempt++) {

@@ -71,13 +71,13 @@ namespace DravoNiaServer {
             if (q.Is("GET", "/api/linked-upload/*/status")) { Auth(q); var u = LinkedTransfer(q.Args[0]); return Reply(q, new { ready = u.FileId != "", name = u.Name, status = u.Status, verifiedChunks = u.Verified.OrderBy(n => n).ToList() }); }
             if (q.Is("POST", "/api/linked-upload/*/verify/*")) {
                 Auth(q); var u = Unfinished(q.Args[0]); int n; if (!int.TryParse(q.Args[1], out n)) throw new HttpError(400, "Neplatné číslo části.");
-                bool ok = u.Parts.ContainsKey(n) && File.Exists(LinkedPart(u, n)) && Sha(File.ReadAllBytes(LinkedPart(u, n))) == u.Parts[n]; if (ok) u.Verified.Add(n); return Reply(q, new { verified = ok });
+                bool ok = u.Parts.ContainsKey(n) && File.Exists(LinkedPart(u, n)) && Sha(LinkedPart(u, n)) == u.Parts[n]; if (ok) u.Verified.Add(n); return Reply(q, new { verified = ok });
             }
             if (q.Is("POST", "/api/linked-upload/*/complete")) {
                 Auth(q); var u = Unfinished(q.Args[0]); if (u.Status != "checking") throw new HttpError(409, "Přenos ještě nemá všechny části.");
                 var parent = linkedItems[u.Parent]; Free(parent, u.Name); var f = new LinkedEntry { id = DriveId(), parent = parent.id, name = u.Name, mimeType = u.MimeType == "" ? "application/octet-stream" : u.MimeType, size = u.Size, fingerprint = u.Fingerprint };
                 Directory.CreateDirectory(Path.Combine(data, "linked")); var temp = LinkedBytes(f.id) + ".part";
-                using (var output = File.Create(temp)) for (int n = 0; n < Count(u); n++) { var b = File.ReadAllBytes(LinkedPart(u, n)); output.Write(b, 0, b.Length); }
+                Join(temp, Count(u), n => LinkedPart(u, n));
                 if (Sha(temp) + ":" + u.Size != u.Fingerprint) { File.Delete(temp); throw new HttpError(409, "Obsah přenosu neodpovídá otisku souboru."); }
                 File.Move(temp, LinkedBytes(f.id)); for (int n = 0; n < Count(u); n++) File.Delete(LinkedPart(u, n));
                 f.ready = true; linkedItems[f.id] = f; u.FileId = f.id; u.Status = "ready"; return Reply(q, new { ready = true, id = f.id, name = f.name });

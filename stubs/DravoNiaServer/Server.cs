@@ -28,7 +28,7 @@ namespace DravoNiaServer {
         }
         Dictionary<string,object> json;
         public Dictionary<string,object> Json { get { if (json == null) { var text = Encoding.UTF8.GetString(Raw ?? new byte[0]).Trim(); json = text == "" ? new Dictionary<string,object>() : (new JavaScriptSerializer().DeserializeObject(text) as Dictionary<string,object> ?? throw new HttpError(400, "Tělo požadavku není objekt JSON.")); } return json; } }
-        public string Text(string key) { object v; return Json.TryGetValue(key, out v) && v != null ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : ""; }
+        public string Text(string key) { return Server.Field(Json, key); }
         public long Number(string key) { object v; try { return Json.TryGetValue(key, out v) && v != null ? Convert.ToInt64(v) : 0; } catch (FormatException) { throw new HttpError(400, "Neplatné číslo: " + key); } }
         public bool Flag(string key) { object v; return Json.TryGetValue(key, out v) && v is bool && (bool)v; }
     }
@@ -96,11 +96,13 @@ namespace DravoNiaServer {
         Session NewSession() { var s = new Session { Token = NewId() + NewId(), Csrf = NewId() }; sessions[s.Token] = s; return s; }
         string NewId() { var b = new byte[16]; random.GetBytes(b); return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(); }
         string Revision() { return (++revisions).ToString(); }
-        static double Now() { return Math.Floor((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds); }
+        static double Now() { return Math.Floor(Clock()); }
         static string Sha(byte[] b) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
         static string Sha(string path) { using (var sha = SHA256.Create()) using (var f = File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(f)).Replace("-", "").ToLowerInvariant(); }
         Item Get(string id) { Item i; if (id == null || !items.TryGetValue(id, out i)) throw new HttpError(404, "Soubor nebo složka neexistuje."); return i; }
         void Touch(Item i) { i.revision = Revision(); i.modified = Now(); }
         string Content(string id) { return Path.Combine(data, "files", id); }
+        /// <summary>Chunks 0..count-1 (the files `part(n)`) joined into `target`.</summary>
+        static void Join(string target, int count, Func<int,string> part) { using (var output = File.Create(target)) for (int n = 0; n < count; n++) { var b = File.ReadAllBytes(part(n)); output.Write(b, 0, b.Length); } }
     }
 }

@@ -18,7 +18,7 @@ using System.Linq;
 using System.Web;
 namespace DravoNiaServer {
     sealed class TransferPolicy { public string clientId = ""; public bool paused; public double pauseUntil, updated; public List<string> solo = new List<string>(); public int maxUploads = 1; public long uploadRate, downloadRate, revision; }
-    sealed class DeviceReport { public string DeviceId, DeviceName, App; public double At; public List<Dictionary<string,object>> Activity = new List<Dictionary<string,object>>(), Resume = new List<Dictionary<string,object>>(); public List<string> OpenRoots = new List<string>(); }
+    sealed class DeviceReport { public string DeviceId, DeviceName, App; public double At; public List<Dictionary<string,object>> Activity = new List<Dictionary<string,object>>(), Resume = new List<Dictionary<string,object>>(); }
     partial class Server {
         readonly TransferPolicy policy = new TransferPolicy();
         readonly Dictionary<string,DeviceReport> reports = new Dictionary<string,DeviceReport>();
@@ -41,8 +41,7 @@ namespace DravoNiaServer {
             }
             if (q.Is("POST", "/api/service-activity")) {
                 Auth(q); var id = q.Text("deviceId"); if (id == "") throw new HttpError(400, "Chybí identifikátor zařízení.");
-                var r = new DeviceReport { DeviceId = id, DeviceName = q.Text("deviceName"), App = q.Text("app"), At = Clock(), Activity = List(q, "activity"), Resume = List(q, "resume"),
-                    OpenRoots = q.Json.ContainsKey("openRoots") ? ((object[])q.Json["openRoots"]).Select(x => Convert.ToString(x)).ToList() : new List<string>() };
+                var r = new DeviceReport { DeviceId = id, DeviceName = q.Text("deviceName"), App = q.Text("app"), At = Clock(), Activity = List(q, "activity"), Resume = List(q, "resume") };
                 foreach (var a in r.Activity) { var f = Field(a, "fileId"); if (r.App == "web" && Field(a, "kind") == "upload" && f != "" && !begun.ContainsKey(f)) { Get(f); begun[f] = r.At; } }
                 reports[id] = r; return Reply(q, new { accepted = r.Activity.Count });
             }
@@ -103,7 +102,7 @@ namespace DravoNiaServer {
             return new { items = list, summary, generatedAt = now, policy = Policy(), recovery = new { revision = recoveryRevision, requestedAt = recoveryAt } };
         }
         static List<Dictionary<string,object>> List(Req q, string key) { object v; return q.Json.TryGetValue(key, out v) && v is object[] ? ((object[])v).OfType<Dictionary<string,object>>().ToList() : new List<Dictionary<string,object>>(); }
-        static string Field(Dictionary<string,object> d, string key) { object v; return d.TryGetValue(key, out v) && v != null ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : ""; }
+        internal static string Field(Dictionary<string,object> d, string key) { object v; return d.TryGetValue(key, out v) && v != null ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : ""; }
         static long Number(Dictionary<string,object> d, string key) { object v; return d.TryGetValue(key, out v) && v != null ? Convert.ToInt64(Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture)) : 0; }
         static double Seconds(Req q, string key) { object v; return q.Json.TryGetValue(key, out v) && v != null ? Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture) : 0; }
         static double Clock() { return (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds; }

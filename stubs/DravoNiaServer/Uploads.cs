@@ -37,7 +37,7 @@ namespace DravoNiaServer {
                 Auth(q); var f = Get(q.Args[0]); if (f.ready) return Reply(q, new { ready = true, file = f }); var u = Pending(f.id);
                 if (Enumerable.Range(0, u.Count).Any(n => !u.Chunks.ContainsKey(n) || u.Mode == "after-upload" && !u.Verified.Contains(n))) throw new HttpError(409, "Některé části ještě chybí nebo nejsou ověřené.");
                 var temp = Content(f.id) + ".new";
-                using (var output = File.Create(temp)) for (int n = 0; n < u.Count; n++) { var b = File.ReadAllBytes(Part(u, n)); output.Write(b, 0, b.Length); }
+                Join(temp, u.Count, n => Part(u, n));
                 var full = Sha(temp) + ":" + f.size;
                 if (full != f.fingerprint && Quick(temp) != f.fingerprint.Split(':')[0]) { File.Delete(temp); u.Chunks.Clear(); u.Verified.Clear(); throw new HttpError(409, "Obsah nesouhlasí s otiskem souboru. Nahrajte ho znovu."); }
                 var other = items.Values.FirstOrDefault(x => x != f && x.kind == "file" && x.ready && !x.trashed && x.parent == f.parent && x.name == f.name);

@@ -6,18 +6,19 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static SelnoLia.Tests.TestWindows;
 namespace SelnoLia.Tests {
     // A local rclone remote "lr" in a config encrypted the way the dialog asks: rclone config → s → a (Debian's rclone 1.60 has no non-interactive way).
     public sealed class RcloneConfig : IDisposable {
         public const string Password = "heslo-konfigurace";
         public readonly string Plain, Encrypted;
         public RcloneConfig() {
-            var dir = BackupJobsTests.NewDir("rclone-config");
+            var dir = NewDir("rclone-config");
             Plain = Path.Combine(dir, "plain.conf"); Encrypted = Path.Combine(dir, "rclone.conf");
             Shell("rclone --config '" + Plain + "' config create lr local >/dev/null && cp '" + Plain + "' '" + Encrypted + "' && (for l in s a " + Password + " " + Password + " q q; do sleep 0.4; echo $l; done) | rclone --config '" + Encrypted + "' config >/dev/null");
             Assert.Contains("RCLONE_ENCRYPT_V0:", File.ReadAllText(Encrypted));
         }
-        public void Dispose() { try { Directory.Delete(BackupJobsTests.Base, true); } catch (IOException) { } }
+        public void Dispose() { Clean(); }
         static void Shell(string command) {
             var info = new ProcessStartInfo("/bin/bash", "-c \"" + command + "\"") { UseShellExecute = false };
             using (var p = Process.Start(info)) { p.WaitForExit(60000); Assert.Equal(0, p.ExitCode); }
@@ -25,20 +26,15 @@ namespace SelnoLia.Tests {
     }
 
     public class BackupJobsTests : IClassFixture<RcloneConfig> {
-        internal static readonly string Base = Path.Combine(Path.GetTempPath(), "selnolia-h3-" + Guid.NewGuid().ToString("N"));
         readonly RcloneConfig rclone;
         public BackupJobsTests(RcloneConfig config) { rclone = config; }
-        public static string NewDir(string name) { var d = Path.Combine(Base, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8)); Directory.CreateDirectory(d); return d; }
         static Destination Local(string root) { return new Destination { Name = "Disk", Kind = "local", Root = root }; }
         Destination Rclone(string folder, string password = RcloneConfig.Password) { return new Destination { Name = "Remote", Kind = "rclone", Root = "lr:" + folder, RcloneExe = "/usr/bin/rclone", ConfigFile = rclone.Encrypted, ProtectedPassword = Safety.Protect(password) }; }
-        static Store Profile(params Destination[] targets) { var store = new Store(NewDir("profile")); var s = store.GetSettings(); s.Running = true; s.Targets.AddRange(targets); store.SaveSettings(s); return store; }
         static BackupJob AddJob(Store store, string source, params Destination[] targets) { var s = store.GetSettings(); var job = new BackupJob { Name = "Projekty", Source = source, TargetIds = targets.Select(t => t.Id).ToList(), TargetId = targets[0].Id }; s.Jobs.Add(job); store.SaveSettings(s); return job; }
         static string Source(string content = "první verze") { var dir = NewDir("source"); File.WriteAllText(Path.Combine(dir, "a.txt"), content); return dir; }
         static string Events(Store store) { return File.ReadAllText(Path.Combine(store.Root, "events.log")); }
-        static IEnumerable<Control> All(Control c) { foreach (Control child in c.Controls) { yield return child; foreach (var x in All(child)) yield return x; } }
         // DialogLayout.Row: the title label in column 0, the field in column 1 of the same row.
         static Control Field(Form form, string title) { var table = All(form).OfType<TableLayoutPanel>().First(); var label = table.Controls.OfType<Label>().First(l => l.Text == title && table.GetColumn(l) == 0); return table.Controls.Cast<Control>().First(c => table.GetColumn(c) == 1 && table.GetRow(c) == table.GetRow(label)); }
-        static void Press(Form form, string text) { ((Action)All(form).OfType<Button>().First(b => b.Text == text).Tag)(); }
         static Destination TargetFromDialog(int kind, string root, string config = null, string password = "") {
             using (var d = new TargetDialog(new Destination())) {
                 ((ComboBox)Field(d, "Typ cíle")).SelectedIndex = kind; Field(d, "Označení cíle").Text = kind == 2 ? "Disk" : "Remote"; Field(d, "Cílová složka").Text = root;
@@ -83,7 +79,7 @@ namespace SelnoLia.Tests {
                 Field(dialog, "Název úlohy").Text = "Projekty"; Field(dialog, "Zdroj").Text = src;
                 Field(dialog, "Zahrnout").Text = "*.txt;*.tmp"; Field(dialog, "Vynechat").Text = "*.tmp;cache;docs/old/";
                 SelectionPreviewResult result = null;
-                dialog.PresentSelectionPreview = preview => { preview.StartScan(); var until = DateTime.UtcNow.AddSeconds(20); while (preview.Result == null && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(10); } result = preview.Result; };
+                dialog.PresentSelectionPreview = preview => { preview.StartScan(); Until(() => preview.Result != null, "náhled filtrů"); result = preview.Result; };
                 Press(dialog, "Vyzkoušet filtry…");
                 Assert.NotNull(result); Assert.Equal(0L, result.Errors);
                 Assert.Equal(new[] { "a.txt", "docs/b.txt" }, result.Rows.Where(r => r.Selected).Select(r => r.Relative).OrderBy(x => x));

@@ -8,15 +8,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
+using static SelnoLia.Tests.TestWindows;
 namespace SelnoLia.Tests {
     public class CloudAccountTests {
-        static string NewDir(string name) { var d = Path.Combine(Path.GetTempPath(), "selnolia-h2-" + name + "-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
-        static IEnumerable<Control> All(Control c) { foreach (Control child in c.Controls) { yield return child; foreach (var x in All(child)) yield return x; } }
-        static T Private<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
-        // Ui.Button keeps its action in Tag; the dialogs' async handlers finish on the WinForms context, so pump until done.
-        static void Press(Control form, string text) { ((Action)All(form).OfType<Button>().First(b => b.Text == text).Tag)(); }
-        static void Pump(Func<bool> done) { for (var until = DateTime.UtcNow.AddSeconds(30); !done(); System.Threading.Thread.Sleep(10)) { Assert.True(DateTime.UtcNow < until, "Dialog neskončil včas; otevřeno: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.Text))); Application.DoEvents(); } }
-
         [Fact]
         public void Job2_ConnectCloudByPasswordSavesProtectedSessionAndShowsWrongPassword() {
             using (var server = new TestServer()) {
@@ -26,8 +20,8 @@ namespace SelnoLia.Tests {
                         shown++; var status = Private<Label>(dialog, "status"); var before = status.Text;
                         Private<TextBox>(dialog, "server").Text = server.Url; Press(dialog, "Přihlásit uživatelským jménem a heslem");
                         Private<TextBox>(dialog, "login").Text = server.User; Private<TextBox>(dialog, "password").Text = "spatne-heslo";
-                        Press(dialog, "Přihlásit se"); Pump(() => status.Text != before); wrong = status.Text;
-                        Private<TextBox>(dialog, "password").Text = server.Password; Press(dialog, "Přihlásit se"); Pump(() => dialog.DialogResult == DialogResult.OK);
+                        Press(dialog, "Přihlásit se"); Until(() => status.Text != before, "chybné heslo"); wrong = status.Text;
+                        Private<TextBox>(dialog, "password").Text = server.Password; Press(dialog, "Přihlásit se"); Until(() => dialog.DialogResult == DialogResult.OK, "přihlášení");
                         return dialog.DialogResult;
                     };
                     form.ConnectCloud();
@@ -74,22 +68,15 @@ namespace SelnoLia.Tests {
                 using (var dialog = new TargetDialog(new Destination())) {
                     Private<TextBox>(dialog, "server").Text = server.Url; Private<TextBox>(dialog, "login").Text = server.User; Private<TextBox>(dialog, "password").Text = server.Password;
                     var accounts = Private<ComboBox>(dialog, "accounts"); var status = Private<Label>(dialog, "status");
-                    // The modal pickers run their own loops: a timer answers them as the user would (and closes any error box).
-                    var steps = new List<string>(); var timer = new Timer { Interval = 50 }; var earlier = Application.OpenForms.Cast<Form>().ToList();
-                    timer.Tick += (s, e) => {
-                        var input = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Nová složka");
-                        var picker = Application.OpenForms.OfType<CloudFolderDialog>().FirstOrDefault(); var other = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != dialog && f != input && f != picker && f.Visible && !earlier.Contains(f));
-                        if (other != null) { steps.Add("unexpected: " + string.Join(" ", All(other).Select(c => c.Text))); other.Close(); }
-                        else if (input != null && !steps.Contains("name")) { steps.Add("name"); All(input).OfType<TextBox>().First().Text = "Projekty 2024"; input.BeginInvoke((Action)(() => Press(input, "Uložit"))); }
-                        else if (picker != null && !steps.Contains("create")) { steps.Add("create"); picker.BeginInvoke((Action)(() => Press(picker, "Nová složka"))); }
-                        else if (picker != null && steps.Contains("name") && !steps.Contains("use")) { steps.Add("use"); picker.BeginInvoke((Action)(() => Press(picker, "Použít vybranou složku"))); }
-                    };
-                    timer.Start();
-                    Press(dialog, "Přihlásit / obnovit účty"); Pump(() => status.Text.StartsWith("Přihlášení potvrzeno") || steps.Count > 0); Assert.Empty(steps);
+                    Assert.Empty(Run(dialog, "Connect")); Assert.StartsWith("Přihlášení potvrzeno", status.Text);
                     Assert.Equal(new[] { TestServer.StorageName + " · DravoNia", TestServer.OtherStorageName + " · DravoNia" }, accounts.Items.Cast<object>().Select(x => x.ToString()));
                     accounts.SelectedIndex = 1;
-                    Press(dialog, "Vybrat složku…"); Pump(() => steps.Contains("use") && Private<TextBox>(dialog, "root").Text != "" || steps.Any(x => x.StartsWith("unexpected"))); timer.Dispose();
-                    Assert.Equal(new[] { "create", "name", "use" }, steps);
+                    // The modal pickers run their own loops: the steps answer them as the user would (an error box fails the test).
+                    Func<Form,bool> picker = f => f is CloudFolderDialog;
+                    Assert.Empty(Run(dialog, "ChooseFolder",
+                        (picker, f => Press(f, "Nová složka")),
+                        (f => f.Text == "Nová složka", f => { All(f).OfType<TextBox>().First().Text = "Projekty 2024"; Press(f, "Uložit"); }),
+                        (picker, f => Press(f, "Použít vybranou složku"))));
                     Assert.Equal("DravoNia\\Projekty 2024", Private<TextBox>(dialog, "root").Text);
                     Press(dialog, "Uložit"); result = dialog.Result;
                 }

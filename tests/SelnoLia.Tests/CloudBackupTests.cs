@@ -5,13 +5,11 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static SelnoLia.Tests.TestWindows;
 namespace SelnoLia.Tests {
     // Jobs 6–9 against the DravoNia server stand-in: backup to a DravoNia storage, readable history, restore, folder sync.
     public class CloudBackupTests : IDisposable {
-        static readonly string Base = Path.Combine(Path.GetTempPath(), "selnolia-h5-" + Guid.NewGuid().ToString("N"));
-        public void Dispose() { try { Directory.Delete(Base, true); } catch (IOException) { } }
-        static string NewDir(string name) { var d = Path.Combine(Base, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8)); Directory.CreateDirectory(d); return d; }
-        static Store Profile(Destination target) { var store = new Store(NewDir("profile")); var s = store.GetSettings(); s.Running = true; s.Targets.Add(target); store.SaveSettings(s); return store; }
+        public void Dispose() { Clean(); }
         static BackupJob AddJob(Store store, string source, Destination target, bool readable = false, int previous = 3) {
             var s = store.GetSettings(); var job = new BackupJob { Name = "Projekty", Source = source, TargetIds = { target.Id }, TargetId = target.Id, ReadableHistory = readable, PreviousVersions = previous };
             s.Jobs.Add(job); store.SaveSettings(s); return job;
@@ -19,12 +17,11 @@ namespace SelnoLia.Tests {
         static void Write(string path, string text, int minutesAgo) { File.WriteAllText(path, text); File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(-minutesAgo)); }
         static void SetSession(Store store, string protectedSession) { var s = store.GetSettings(); s.Targets[0].ProtectedSession = protectedSession; store.SaveSettings(s); }
         static string Text(Destination target, CloudFile file) { return System.Text.Encoding.UTF8.GetString(Content(target, file)); }
-        static T Field<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
         /// <summary>Another device changing the synced folder through the same API.</summary>
         static CloudFile Upload(ManagedSyncRemote remote, string path, string text, CloudFile replaces) { var f = Path.Combine(NewDir("other"), "f"); File.WriteAllText(f, text); return remote.Put(path, f, Safety.Hash(f), Guid.NewGuid().ToString("N"), replaces); }
         static SyncRule AddRule(Store store, string folder) {
             using (var d = new SyncDialog(new SyncRule(), store.GetSettings().Targets)) {
-                Field<TextBox>(d, "folder").Text = folder; Field<CheckedListBox>(d, "targets").SetItemChecked(0, true); Field<CheckBox>(d, "deletes").Checked = true;
+                Private<TextBox>(d, "folder").Text = folder; Private<CheckedListBox>(d, "targets").SetItemChecked(0, true); Private<CheckBox>(d, "deletes").Checked = true;
                 typeof(SyncDialog).GetMethod("Save", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(d, null);
                 var s = store.GetSettings(); s.SyncRules.Add(d.Result); store.SaveSettings(s); return d.Result;
             }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
+using static SelnoLia.Tests.TestWindows;
 namespace SelnoLia.Tests {
     // Jobs 1, 11, 15 and 16: the compact panel, the main window's pages, transfers, the log and the tray menu,
     // driven through MainForm and TrayPanel as Program.Main joins them (run under xvfb-run).
@@ -17,7 +18,6 @@ namespace SelnoLia.Tests {
         }
         public void Dispose() { if (form != null) { form.Dispose(); engine.Dispose(); sync.Dispose(); onDemand.Dispose(); } }
         static void Pump() { for (int i = 0; i < 5; i++) Application.DoEvents(); }
-        static IEnumerable<Control> All(Control root) { foreach (Control c in root.Controls) { yield return c; foreach (var d in All(c)) yield return d; } }
         static TrayPanel Panel() { return Application.OpenForms.OfType<TrayPanel>().Single(); }
         static StableGrid Grid(Control root, string column) { return All(root).OfType<StableGrid>().Single(g => g.Columns.Cast<DataGridViewColumn>().Any(c => c.HeaderText == column)); }
         static string[] Cells(DataGridViewRow row) { return row.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value)).ToArray(); }
@@ -99,7 +99,6 @@ namespace SelnoLia.Tests {
             tabs[1].PerformClick();
             Assert.Equal(new[] { "web-err" }, panel.TransferList.RowIds); Assert.True(tabs[1].Underline); Assert.False(tabs[0].Underline);
         }
-        static IEnumerable<ToolStripItem> All(ToolStripItemCollection items) { foreach (ToolStripItem i in items) { yield return i; var d = i as ToolStripDropDownItem; if (d != null) foreach (var c in All(d.DropDownItems)) yield return c; } }
     }
 
     // The rules the views rest on: measured rates, status counts and tooltip, the panel's welcome state, stable grids.

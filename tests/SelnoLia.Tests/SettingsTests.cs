@@ -8,9 +8,9 @@ using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using static SelnoLia.Tests.TestWindows;
 namespace SelnoLia.Tests {
     public class SettingsTests {
-        static IEnumerable<Control> All(Control root) { foreach (Control c in root.Controls) { yield return c; foreach (var d in All(c)) yield return d; } }
         static ToolStripMenuItem Item(IEnumerable items, string text) { return items.OfType<ToolStripMenuItem>().First(i => i.Text == text); }
         static string Stubs([CallerFilePath] string file = "") { return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..", "..", "stubs", "bin")); }
         static string Temp() { return Path.Combine(Path.GetTempPath(), "selnolia-settings-" + Guid.NewGuid().ToString("N")); }

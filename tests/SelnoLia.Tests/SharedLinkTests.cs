@@ -9,12 +9,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using static SelnoLia.Tests.TestWindows;
 namespace SelnoLia.Tests {
     // Jobs 4, 6 and 8 for storage through a shared link, against the stand-in's linked drive (stubs/DravoNiaServer/LinkedDrive.cs).
     public class SharedLinkTests : IDisposable {
-        readonly string temp = Path.Combine(Path.GetTempPath(), "selnolia-h6-" + Guid.NewGuid().ToString("N"));
-        public void Dispose() { try { Directory.Delete(temp, true); } catch (IOException) { } }
-        string Dir(string name) { var d = Path.Combine(temp, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8)); Directory.CreateDirectory(d); return d; }
+        public void Dispose() { Clean(); }
         /// <summary>The owner elsewhere shares a folder through the stand-in's admin path; returns the link URL.</summary>
         static string Share(TestServer server, string name, string permission) {
             using (var web = new WebClient { Encoding = Encoding.UTF8 }) { web.Headers[HttpRequestHeader.ContentType] = "application/json"; return Json.Decode<Dictionary<string,object>>(web.UploadString(server.Url + "/admin/share", Json.Encode(new { name, permission })))["url"].ToString(); }
@@ -23,41 +22,18 @@ namespace SelnoLia.Tests {
         Destination Linked(TestServer server, string permission = "editor") {
             var d = server.SignedIn(); d.Kind = "shared"; d.Name = "Sdílené";
             var link = Json.Decode<SharedLink>(Json.Encode(new CloudClient(d).Call("/api/linked-drive", new { url = Share(server, "Projekty", permission), account = "" }, "POST")));
-            d.SharedLinkId = link.id; d.Root = link.folder; d.SessionDirectory = Dir("sessions"); return d;
+            d.SharedLinkId = link.id; d.Root = link.folder; d.SessionDirectory = NewDir("sessions"); return d;
         }
-        static T Field<T>(object o, string name) { return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o); }
-        static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
         static void Click(Form f, string text) { ((Button)All(f).First(c => c is Button && c.Text == text)).PerformClick(); }
 
-        /// <summary>Runs a dialog's private async method on this thread's message loop; modal forms on top are handed to the
-        /// steps in order (each step: which form it expects, what it does); message boxes are closed and their texts returned.</summary>
-        static List<string> Run(Form owner, string method, params (Func<Form,bool> expects, Action<Form> act)[] steps) {
-            var shown = new List<string>(); var queue = new Queue<(Func<Form,bool>, Action<Form>)>(steps); var deadline = DateTime.UtcNow.AddSeconds(60);
-            var previous = SynchronizationContext.Current; SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            using (var timer = new System.Windows.Forms.Timer { Interval = 50 }) {
-                timer.Tick += (s, e) => {
-                    var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != owner && f.Visible); if (top == null) return;
-                    if (top.GetType().Name == "MessageBoxForm") { shown.Add(Field<string>(top, "msgbox_text")); top.Close(); }
-                    else if (DateTime.UtcNow > deadline) top.Close();
-                    else if (queue.Count > 0 && queue.Peek().Item1(top)) { var act = queue.Dequeue().Item2; top.BeginInvoke((Action)(() => act(top))); }
-                };
-                timer.Start();
-                try {
-                    var task = (Task)owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, null);
-                    while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
-                    task.GetAwaiter().GetResult();
-                } finally { SynchronizationContext.SetSynchronizationContext(previous); }
-            }
-            Assert.Empty(queue); return shown;
-        }
 
         [Fact]
         public void Job4_SharedLinkIsConnectedPickedGivenANewFolderAndVerified() {
             using (var server = new TestServer()) {
                 var d = server.SignedIn(); d.Kind = "shared"; d.Name = "Sdílené projekty";
                 using (var dialog = new TargetDialog(d)) {
-                    var h = dialog.Handle; var status = Field<Label>(dialog, "status"); var url = Field<TextBox>(dialog, "linkUrl"); var links = Field<ComboBox>(dialog, "links");
-                    Assert.Equal(1, Field<ComboBox>(dialog, "kind").SelectedIndex);
+                    var h = dialog.Handle; var status = Private<Label>(dialog, "status"); var url = Private<TextBox>(dialog, "linkUrl"); var links = Private<ComboBox>(dialog, "links");
+                    Assert.Equal(1, Private<ComboBox>(dialog, "kind").SelectedIndex);
                     url.Text = Share(server, "Jen ke čtení", "reader");
                     Assert.Contains("pouze ke čtení", Assert.Single(Run(dialog, "ConnectLink"))); Assert.Contains("pouze ke čtení", status.Text);
                     url.Text = Share(server, "Odevzdávárna", "request");
@@ -73,12 +49,12 @@ namespace SelnoLia.Tests {
                         (f => f.Text == "Nová složka", f => { All(f).OfType<TextBox>().Single().Text = "Zálohy PC"; Click(f, "Uložit"); }),
                         (folders, f => { var list = All(f).OfType<ListBox>().Single(); list.SelectedIndex = list.Items.IndexOf("Zálohy PC"); Click(f, "Otevřít"); }),
                         (folders, f => Click(f, "Použít tuto složku"))));
-                    Assert.Equal("Zálohy PC", Field<TextBox>(dialog, "root").Text);
+                    Assert.Equal("Zálohy PC", Private<TextBox>(dialog, "root").Text);
                     dialog.GetType().GetMethod("Save", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, null);
                     var target = dialog.Result; Assert.Equal("shared", target.Kind);
                     var root = new SharedTransport(target).Listing(target.Root);
                     Assert.Equal("Zálohy PC", root.folder.name); Assert.True(root.canUpload); Assert.Empty(root.items);
-                    Transports.Test(target, Dir("probes"));
+                    Transports.Test(target, NewDir("probes"));
                     Assert.Equal("_connection-tests", Assert.Single(new SharedTransport(target).Listing(target.Root).items).name);
                 }
             }
@@ -86,11 +62,11 @@ namespace SelnoLia.Tests {
 
         /// <summary>A profile with one backup job of `source` to the shared target `d`.</summary>
         Store Profile(Destination d, string source) {
-            var store = new Store(Dir("profile")); var s = store.GetSettings(); s.Running = true; s.Targets.Add(d);
+            var store = new Store(NewDir("profile")); var s = store.GetSettings(); s.Running = true; s.Targets.Add(d);
             s.Jobs.Add(new BackupJob { Name = "Dokumenty", Source = source, Mode = "interval", IntervalSeconds = 3600, TargetIds = new List<string> { d.Id } }); store.SaveSettings(s); return store;
         }
         static void Running(Store store, bool running) { var s = store.GetSettings(); s.Running = running; store.SaveSettings(s); }
-        string Source(int length) { var dir = Dir("source"); var bytes = new byte[length]; new Random(length).NextBytes(bytes); File.WriteAllBytes(Path.Combine(dir, "zpráva.bin"), bytes); return dir; }
+        string Source(int length) { var dir = NewDir("source"); var bytes = new byte[length]; new Random(length).NextBytes(bytes); File.WriteAllBytes(Path.Combine(dir, "zpráva.bin"), bytes); return dir; }
 
         [Fact]
         public void Job6_BackupRunDeliversToSharedLinkAndResumesFromItsReceipt() {
@@ -105,7 +81,7 @@ namespace SelnoLia.Tests {
                     Running(store, true); engine.Tick(t0.AddSeconds(20));
                     var r = store.Versions().Single(); Assert.Equal("Complete", r.Status);
                     Assert.Equal(first.Id, Json.Decode<NativeReceipt>(File.ReadAllText(receipt)).Id);
-                    var shared = new SharedTransport(store.Resolve(r.Target)); var manifest = Path.Combine(Dir("manifest"), "version.json");
+                    var shared = new SharedTransport(store.Resolve(r.Target)); var manifest = Path.Combine(NewDir("manifest"), "version.json");
                     shared.Get(Engine.ManifestPath(r.ObjectPath), manifest, () => false, null);
                     Assert.Equal(r.Sha256, Json.Decode<PortableVersion>(File.ReadAllText(manifest)).Sha256);
                     Assert.False(File.Exists(store.Payload(r)));
@@ -120,7 +96,7 @@ namespace SelnoLia.Tests {
                 using (var engine = new Engine(store)) { engine.Tick(t0); engine.Tick(t0.AddSeconds(10)); }
                 var r = store.Versions().Single(); Assert.Equal("Complete", r.Status);
                 File.WriteAllText(Path.Combine(source, "zpráva.bin"), "přepsáno");
-                var restored = Path.Combine(Dir("restore"), "zpráva (obnoveno).bin");
+                var restored = Path.Combine(NewDir("restore"), "zpráva (obnoveno).bin");
                 Engine.Restore(store, r, restored);
                 Assert.Equal(r.Sha256, Safety.Hash(restored)); Assert.InRange(File.GetLastWriteTimeUtc(restored).Ticks - r.SourceWriteTicks, -9, 9);
                 Assert.Throws<IOException>(() => Engine.Restore(store, r, restored));
@@ -128,7 +104,7 @@ namespace SelnoLia.Tests {
         }
 
         void Put(SharedTransport t, string text, string relative, Func<bool> cancel = null) {
-            var file = Path.Combine(Dir("put"), "f.txt"); File.WriteAllText(file, text); t.Put(file, relative, cancel ?? (() => false), null);
+            var file = Path.Combine(NewDir("put"), "f.txt"); File.WriteAllText(file, text); t.Put(file, relative, cancel ?? (() => false), null);
         }
 
         [Fact]
@@ -138,7 +114,7 @@ namespace SelnoLia.Tests {
                 for (int i = 0; i < 7; i++) Put(t, "obsah " + i, "sada/vnořená/f" + i + ".txt");
                 var sada = t.Listing(t.Listing(d.Root).items.Single().id);
                 Assert.Equal(7, t.Listing(Assert.Single(sada.items).id).items.Count);
-                var back = Path.Combine(Dir("get"), "f6.txt"); t.Get("sada/vnořená/f6.txt", back, () => false, null); Assert.Equal("obsah 6", File.ReadAllText(back));
+                var back = Path.Combine(NewDir("get"), "f6.txt"); t.Get("sada/vnořená/f6.txt", back, () => false, null); Assert.Equal("obsah 6", File.ReadAllText(back));
                 Assert.Contains("není dostupná", Assert.Throws<IOException>(() => t.Get("sada/chybí.txt", back + "x", () => false, null)).Message);
             }
         }
@@ -160,7 +136,7 @@ namespace SelnoLia.Tests {
             using (var server = new TestServer()) {
                 var d = Linked(server, "reader"); var t = new SharedTransport(d);
                 Assert.Contains("pouze ke čtení", Assert.Throws<IOException>(() => Put(t, "x", "a.txt")).Message);
-                using (var dialog = new SharedFolderDialog(d)) Assert.Throws<IOException>(() => ((Action)All(dialog).First(c => c.Text == "Použít tuto složku").Tag)());
+                using (var dialog = new SharedFolderDialog(d)) Assert.Throws<IOException>(() => Press(dialog, "Použít tuto složku"));
             }
         }
     }

@@ -6,14 +6,12 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using static SelnoLia.Tests.TestWindows;
 namespace SelnoLia.Tests {
     public class SharedTransfersTests {
-        static string NewDir(string name) { var d = Path.Combine(Path.GetTempPath(), "selnolia-h4-" + name + "-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
-        static void Until(Func<bool> done, string what) { for (var until = DateTime.UtcNow.AddSeconds(30); !done(); Thread.Sleep(20)) Assert.True(DateTime.UtcNow < until, "Nedočkal jsem se: " + what); }
-        static IEnumerable<Control> All(Control c) { foreach (Control child in c.Controls) { yield return child; foreach (var x in All(child)) yield return x; } }
-        static void Press(Form form, string text) { ((Action)All(form).OfType<Button>().First(b => b.Text == text).Tag)(); }
         static string Source(string root, string relative, int size, int seed) { var path = Path.Combine(root, relative); Directory.CreateDirectory(Path.GetDirectoryName(path)); var b = new byte[size]; new Random(seed).NextBytes(b); File.WriteAllBytes(path, b); return path; }
         /// <summary>A desktop profile with a signed-in DravoNia target and web-upload resume switched on.</summary>
         static Store Profile(TestServer server, out Destination cloud) { var store = new Store(NewDir("profil")); cloud = server.WithRoot("Zálohy"); var s = store.GetSettings(); s.Targets.Add(cloud); s.ResumeWebUploads = true; store.SaveSettings(s); return store; }
@@ -63,11 +61,9 @@ namespace SelnoLia.Tests {
                     SharedTransferControls.ClearSolo(store); Until(() => store.GetSettings().TransferSolo.Count == 0, "Solo zrušeno"); Assert.Empty(Policy(web.Api).solo);
 
                     // The share link of the web upload, through the transfer list's share action (TransferSharing.Show → TransferShareDialog)
-                    string url = null; var deadline = DateTime.UtcNow.AddSeconds(20);
-                    using (var timer = new System.Windows.Forms.Timer { Interval = 50 }) {
-                        timer.Tick += (s, e) => { var d = Application.OpenForms.OfType<TransferShareDialog>().FirstOrDefault(); if (d != null && (d.Url != "" || DateTime.UtcNow > deadline)) { url = d.Url; d.Close(); } };
-                        timer.Start(); TransferSharing.Show(store, null, Row(store, server, X).Id); timer.Stop();
-                    }
+                    string url = null;
+                    Modal(null, () => { TransferSharing.Show(store, null, Row(store, server, X).Id); return Task.CompletedTask; },
+                        (f => f is TransferShareDialog && ((TransferShareDialog)f).Url != "", f => { url = ((TransferShareDialog)f).Url; f.Close(); }));
                     Assert.StartsWith(server.Url + "/f/", url);
                     var page = new WebClient { Encoding = Encoding.UTF8 }.DownloadString(url); Assert.Contains("střih.mov", page); Assert.Contains("Soubor se ještě nahrává", page);
 
