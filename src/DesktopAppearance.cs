@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -86,6 +87,15 @@ namespace SelnoLia
             return value.GetBrightness() > 0.85 ? Base : Raised;
         }
 
+        private static bool Inherited(Control control, string property)
+        {
+            if (Type.GetType("Mono.Runtime") == null)
+                return !TypeDescriptor.GetProperties(control)[property].ShouldSerializeValue(control);
+            // Mono reports a colour taken from a coloured parent as the control's own; the control's own value is the field Mono keeps.
+            FieldInfo own = typeof(Control).GetField(property == "BackColor" ? "background_color" : "foreground_color", BindingFlags.Instance | BindingFlags.NonPublic);
+            return ((Color)own.GetValue(control)).IsEmpty;
+        }
+
         public static void Apply(Control root)
         {
             if (root.IsDisposed)
@@ -93,7 +103,7 @@ namespace SelnoLia
             Colors saved;
             if (!colors.TryGetValue(root, out saved))
             {
-                saved = new Colors { Back = root.BackColor, Fore = root.ForeColor, ForeInherited = !TypeDescriptor.GetProperties(root)["ForeColor"].ShouldSerializeValue(root), BackInherited = !TypeDescriptor.GetProperties(root)["BackColor"].ShouldSerializeValue(root) };
+                saved = new Colors { Back = root.BackColor, Fore = root.ForeColor, ForeInherited = Inherited(root, "ForeColor"), BackInherited = Inherited(root, "BackColor") };
                 colors.Add(root, saved);
                 root.ControlAdded += (s, e) => Apply(e.Control);
             }

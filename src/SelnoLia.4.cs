@@ -16,8 +16,9 @@ namespace SelnoLia {
     public static class SharedTransferControls {
         static readonly object network=new object(); static int networkConcurrency=1;
         internal static Action<Action> Schedule=delegate(Action action){Task.Run(action);};
-        static long networkUploadRate; static readonly object soloGate=new object(); static Task soloQueue=Task.FromResult(0);
+        static long networkUploadRate,networkDownloadRate; static readonly object soloGate=new object(); static Task soloQueue=Task.FromResult(0);
         public static int UploadTimeout(int chunk){long rate=Interlocked.Read(ref networkUploadRate);return rate!=0?(int)Math.Min(24*3600000L,Math.Max(240000L,chunk*(long)Math.Max(1,networkConcurrency)*1000L/rate+120000L)):240000;}
+        public static long RequestRate(bool upload){return upload?Interlocked.Read(ref networkUploadRate)/Math.Max(1,networkConcurrency):Interlocked.Read(ref networkDownloadRate);}
         public static string SoloKey(TransferActivity item){if(item==null||item.Status=="Complete"||item.Kind=="watch"||item.Kind=="metadata")return"";if(!String.IsNullOrEmpty(item.SoloKey))return item.SoloKey;if(item.Kind!="web-upload")return"";var m=Regex.Match(item.Id??"","(?:^|:)upload:([a-f0-9]{32})$");return m.Success?"upload:"+m.Groups[1].Value:"";}
         public static void ToggleSolo(Store store,string key){if(!String.IsNullOrEmpty(key))QueueSolo(store,key);}
         public static void ClearSolo(Store store){QueueSolo(store,"");}
@@ -54,7 +55,7 @@ namespace SelnoLia {
                     pending.Remove("requestedAt");pending.Remove("expectedRevision");pending["revision"]=state.revision;api.Call("/api/transfer-policy",pending,"POST");state=api.Read<TransferPolicyState>("/api/transfer-policy");
                     }
                 }
-                Interlocked.Exchange(ref networkUploadRate,state.uploadRate);networkConcurrency=state.maxUploads;
+                Interlocked.Exchange(ref networkUploadRate,state.uploadRate);Interlocked.Exchange(ref networkDownloadRate,state.downloadRate);networkConcurrency=state.maxUploads;
                 var current=store.GetSettings();
                 if(current.PendingTransferPolicy!=pendingText)return state;
                 bool changed=current.TransferRevision!=state.revision||current.Running==state.paused||current.PauseUntil!=state.pauseUntil||!String.IsNullOrEmpty(pendingText);

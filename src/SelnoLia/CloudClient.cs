@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 namespace SelnoLia {
     /// <summary>The program's own client of the DravoNia HTTP API (see README / api.md): session, files, uploads, downloads.</summary>
     public sealed class CloudClient {
@@ -95,21 +97,24 @@ namespace SelnoLia {
             if (method != "GET" && !string.IsNullOrEmpty(csrf)) r.Headers["X-CSRF-Token"] = csrf;
             if (!string.IsNullOrEmpty(UploadWorkerToken)) r.Headers["X-Upload-Token"] = UploadWorkerToken;
             if (from >= 0) r.AddRange(from, from + length - 1); if (etag != null) r.Headers["If-Match"] = etag;
-            lock (gate) pending.Add(r);
+            lock (gate) pending.Add(r); var clock = Stopwatch.StartNew();
             try {
-                if (body != null) { r.ContentType = type; r.ContentLength = body.Length; using (var s = r.GetRequestStream()) s.Write(body, 0, body.Length); }
+                if (body != null) { long rate = SharedTransferControls.RequestRate(true); r.ContentType = type; r.ContentLength = body.Length; r.AllowWriteStreamBuffering = false; using (var s = r.GetRequestStream()) for (int at = 0; at < body.Length; at += 16384) { s.Write(body, at, Math.Min(16384, body.Length - at)); Hold(rate, Math.Min(at + 16384, body.Length), clock); } }
                 using (var response = (HttpWebResponse)r.GetResponse()) using (var input = response.GetResponseStream()) {
                     Stream output = local == null ? (Stream)new MemoryStream() : new FileStream(local, FileMode.Create, FileAccess.Write, FileShare.None);
                     using (output) {
-                        var buffer = new byte[81920]; long done = 0, total = response.ContentLength; int n;
-                        while ((n = input.Read(buffer, 0, buffer.Length)) > 0) { if (cancel != null && cancel()) throw new OperationCanceledException(); output.Write(buffer, 0, n); done += n; if (progress != null) progress(done, total < 0 ? done : total); }
+                        var buffer = new byte[81920]; long done = 0, total = response.ContentLength, rate = SharedTransferControls.RequestRate(false); int n; clock.Restart();
+                        while ((n = input.Read(buffer, 0, buffer.Length)) > 0) { if (cancel != null && cancel()) throw new OperationCanceledException(); output.Write(buffer, 0, n); done += n; if (progress != null) progress(done, total < 0 ? done : total); Hold(rate, done, clock); }
                         return local == null ? ((MemoryStream)output).ToArray() : new byte[0];
                     }
                 }
             } catch (WebException e) {
+                if (e.Status == WebExceptionStatus.RequestCanceled) throw new OperationCanceledException("Přenos byl přerušen.", e);
                 var response = e.Response as HttpWebResponse; if (response == null) throw new IOException("DravoNia není dostupná: " + e.Message, e);
                 using (response) { string text = new StreamReader(response.GetResponseStream(), Encoding.UTF8).ReadToEnd(), message = ""; try { message = Text(Json.Decode<Dictionary<string,object>>(text), "error"); } catch (Exception) { } throw new CloudException((int)response.StatusCode, message != "" ? message : "DravoNia odpověděla chybou " + (int)response.StatusCode + "."); }
             } finally { lock (gate) pending.Remove(r); }
         }
+        /// <summary>Holds a transfer to the shared rate (bytes per second, 0 = no limit): waits until done bytes are due.</summary>
+        static void Hold(long rate, long done, Stopwatch clock) { long wait = rate > 0 ? done * 1000 / rate - clock.ElapsedMilliseconds : 0; if (wait > 0) Thread.Sleep((int)wait); }
     }
 }

@@ -25,6 +25,7 @@ namespace DravoNiaServer {
         readonly Dictionary<string,double> begun = new Dictionary<string,double>();
         readonly Dictionary<string,string> holders = new Dictionary<string,string>(), fileLinks = new Dictionary<string,string>();
         long recoveryRevision; double recoveryAt;
+        readonly List<KeyValuePair<double,long>> received = new List<KeyValuePair<double,long>>(); // (when, bytes) of each chunk received, for the summary's rate
 
         bool Transfers(Req q) {
             if (q.Is("GET", "/api/transfer-policy")) { Auth(q); return Reply(q, Policy()); }
@@ -90,15 +91,16 @@ namespace DravoNiaServer {
                 long done = f.ready ? f.size : u == null ? 0 : u.Chunks.Keys.Sum(n => Math.Min(u.ChunkSize, f.size - (long)n * u.ChunkSize));
                 var desk = reports.Values.Where(r => r.App != "web").SelectMany(r => r.Resume.Where(x => Field(x, "uploadId") == id).Select(x => new { r, x })).OrderByDescending(p => p.r.At).FirstOrDefault();
                 if (f.ready) { state = "Complete"; phase = "Nahráno a ověřeno"; }
-                else if (desk != null) { var s = Field(desk.x, "state"); state = s == "running" ? "Active" : s == "awaiting" ? "Waiting" : "Queued"; phase = Field(desk.x, "phase"); device = desk.r.DeviceName; }
+                else if (desk != null && (Field(desk.x, "state") != "queued" || state != "Active")) { var s = Field(desk.x, "state"); state = s == "running" ? "Active" : s == "awaiting" ? "Waiting" : "Queued"; phase = Field(desk.x, "phase"); device = desk.r.DeviceName; }
                 list.Add(new Dictionary<string,object> { { "id", "upload:" + id }, { "fileId", id }, { "soloKey", "upload:" + id }, { "kind", "upload" }, { "direction", "upload" }, { "name", f.name },
                     { "state", state == "" ? "Waiting" : state }, { "phase", phase }, { "target", storages.Where(s => s.id == f.account_id).Select(s => s.name).FirstOrDefault() ?? "" }, { "device", device }, { "origin", "web" },
                     { "clientId", web.DeviceId }, { "parent", f.parent }, { "accountId", f.account_id }, { "fingerprint", f.fingerprint }, { "total", f.size }, { "done", done }, { "measured", true },
                     { "updated", web.At }, { "created", begun.ContainsKey(id) ? begun[id] : web.At } });
             }
             var open = list.Where(i => (string)i["state"] != "Complete" && (string)i["kind"] != "watch").ToList();
-            var summary = new { verifying = open.Any(i => (string)i["kind"] == "upload" && (long)i["total"] > 0 && (long)i["done"] >= (long)i["total"]), generatedAt = now, bytesPerSecond = 0L,
-                remainingBytes = open.Sum(i => Math.Max(0, (long)i["total"] - (long)i["done"])), etaSeconds = (double?)null, active = open.Count(i => (string)i["state"] == "Active"), waiting = open.Count(i => (string)i["state"] == "Waiting"), count = open.Count };
+            received.RemoveAll(r => r.Key < now - 30); long rate = received.Count == 0 ? 0 : (long)(received.Sum(r => r.Value) / Math.Max(1, now - received[0].Key)), remaining = open.Sum(i => Math.Max(0, (long)i["total"] - (long)i["done"]));
+            var summary = new { verifying = open.Any(i => (string)i["kind"] == "upload" && (long)i["total"] > 0 && (long)i["done"] >= (long)i["total"]), generatedAt = now, bytesPerSecond = rate,
+                remainingBytes = remaining, etaSeconds = rate > 0 && open.Count > 0 ? remaining / (double)rate : (double?)null, active = open.Count(i => (string)i["state"] == "Active"), waiting = open.Count(i => (string)i["state"] == "Waiting"), count = open.Count };
             return new { items = list, summary, generatedAt = now, policy = Policy(), recovery = new { revision = recoveryRevision, requestedAt = recoveryAt } };
         }
         static List<Dictionary<string,object>> List(Req q, string key) { object v; return q.Json.TryGetValue(key, out v) && v is object[] ? ((object[])v).OfType<Dictionary<string,object>>().ToList() : new List<Dictionary<string,object>>(); }

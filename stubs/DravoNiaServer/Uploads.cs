@@ -24,7 +24,7 @@ namespace DravoNiaServer {
                 Auth(q); var u = Pending(q.Args[0]); int n = Chunk(u, q.Args[1]);
                 if (u.Token != "" && q.Header("X-Upload-Token") != u.Token) throw new HttpError(423, "Nahrávání právě převzalo jiné zařízení.");
                 if (q.Raw.Length != Math.Min(u.ChunkSize, u.Size - (long)n * u.ChunkSize)) throw new HttpError(400, "Část má nesprávnou délku.");
-                Directory.CreateDirectory(Path.Combine(data, "uploads", u.Id)); File.WriteAllBytes(Part(u, n), q.Raw); u.Chunks[n] = Sha(q.Raw); u.Verified.Remove(n);
+                Directory.CreateDirectory(Path.Combine(data, "uploads", u.Id)); File.WriteAllBytes(Part(u, n), q.Raw); u.Chunks[n] = Sha(q.Raw); u.Verified.Remove(n); received.Add(new KeyValuePair<double,long>(Clock(), q.Raw.Length));
                 return Reply(q, new { chunk = n });
             }
             if (q.Is("POST", "/api/upload/*/verify/*")) {

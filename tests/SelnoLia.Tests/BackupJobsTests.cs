@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 using static SelnoLia.Tests.TestWindows;
@@ -165,8 +166,13 @@ namespace SelnoLia.Tests {
             Assert.Contains("nepřepisuje", Assert.Throws<IOException>(() => Engine.Restore(store, version, Path.Combine(restored, "existujici.txt"))).Message);
             Assert.Equal("moje", File.ReadAllText(Path.Combine(restored, "existujici.txt")));
             Assert.Throws<IOException>(() => Engine.Restore(store, version, Path.Combine(localRoot, "do-cile.txt")));
-            var fresh = new Store(NewDir("fresh-profile")); var s = fresh.GetSettings(); s.Targets.Add(local); fresh.SaveSettings(s);
-            Assert.Equal(1, CatalogImport.Local(fresh, local)); Assert.Equal(0, CatalogImport.Local(fresh, local));
+            var fresh = new Store(NewDir("fresh-profile")); var s = fresh.GetSettings(); s.Targets.Add(Local(NewDir("empty-target"))); s.Targets.Add(local); fresh.SaveSettings(s);
+            // "Import historie z místního cíle…" imports from the storage picked in the visible storage list
+            using (var freshEngine = new Engine(fresh)) using (var sync = new SyncEngine(fresh)) using (var onDemand = new OnDemandManager(fresh)) using (var form = new MainForm(fresh, freshEngine, sync, false, onDemand)) {
+                form.Show(); Application.DoEvents(); Private<ListBox>(All(form).OfType<StudioStorage>().Single(), "list").SelectedIndex = 1;
+                Assert.Equal(new[] { "Importováno verzí: 1" }, Modal(form, () => { Press(form, "Import historie z místního cíle…"); return Task.Run(() => { while (Private<bool>(form, "busy")) Thread.Sleep(10); }); }));
+            }
+            Assert.Equal(0, CatalogImport.Local(fresh, local));
             var imported = fresh.Versions().Single(); Assert.Equal(version.Id, imported.Id); Assert.Equal("Complete", imported.Status);
             Engine.Restore(fresh, imported, Path.Combine(restored, "import.txt")); Assert.Equal("první verze", File.ReadAllText(Path.Combine(restored, "import.txt")));
             File.WriteAllText(Path.Combine(localRoot, version.ObjectPath), "jiná verze!!");

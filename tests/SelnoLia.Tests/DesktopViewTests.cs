@@ -98,6 +98,8 @@ namespace SelnoLia.Tests {
             Assert.Equal(new[] { true, false, false }, tabs.Select(t => t.Underline));
             tabs[1].PerformClick();
             Assert.Equal(new[] { "web-err" }, panel.TransferList.RowIds); Assert.True(tabs[1].Underline); Assert.False(tabs[0].Underline);
+            // "Ukončit DravoNia" closes the window; Program.Main's using disposes it once more, quietly
+            item("Ukončit DravoNia").PerformClick(); Pump(); Assert.True(form.IsDisposed); form.Dispose();
         }
     }
 

@@ -29,12 +29,12 @@ namespace SelnoLia.Tests {
         sealed class Browser {
             public readonly CloudClient Api; public readonly string Id = Guid.NewGuid().ToString("N"); readonly TestServer server; readonly List<object> activity = new List<object>();
             public Browser(TestServer value) { server = value; Api = new CloudClient(server.SignedIn()); }
-            public string Begin(string local, string parent, int chunks) {
+            public string Begin(string local, string parent, int chunks, bool live = false) {
                 string fingerprint; using (var s = File.OpenRead(local)) fingerprint = ServiceCoordinator.Fingerprint(s, File.GetLastWriteTimeUtc(local));
                 var bytes = File.ReadAllBytes(local); var name = Path.GetFileName(local);
                 var id = CloudClient.Text(Api.Call("/api/upload", new { name, parent_id = parent, accountId = server.StorageId, size = bytes.Length, fingerprint, verificationMode = "quick" }, "POST"), "id");
                 for (int i = 0; i < chunks; i++) Api.Part(id, i, bytes.Skip(i * server.ChunkSize).Take(server.ChunkSize).ToArray());
-                activity.Add(new { localId = "upload:" + id, kind = "upload", fileId = id, name, status = "Waiting", phase = "Prohlížeč přestal odesílat" });
+                activity.Add(new { localId = "upload:" + id, kind = "upload", fileId = id, name, status = live ? "Active" : "Waiting", phase = live ? "Nahrává prohlížeč" : "Prohlížeč přestal odesílat" });
                 Api.Call("/api/service-activity", new { deviceId = Id, deviceName = "Prohlížeč", app = "web", activity }, "POST");
                 return id;
             }
@@ -79,6 +79,10 @@ namespace SelnoLia.Tests {
                     File.Move(y + ".pryč", y); Round(c); Assert.False(Ready(web.Api, Y));
                     // … and a recovery requested from the web does the same
                     web.Api.Call("/api/service-activity/recovery", new { }, "POST"); Round(c); Assert.True(Ready(web.Api, Y));
+                    // A live browser upload stays the browser's while the desktop only mirrors it (reports it queued); the summary's time comes from the chunks received
+                    var Z = web.Begin(Source(src, "náhled.mp4", 70000, 3), folder, 1, true); c.Poll(); c.Poll();
+                    Assert.Equal(new[] { "Active", "Nahrává prohlížeč" }, new[] { Row(store, server, Z).Status, Row(store, server, Z).Phase });
+                    Assert.StartsWith("Celkem zbývá asi ", TransferEstimate.Summary(store, TransferPresentation.Rows(store), new Dictionary<string, long>()));
                 }
             }
         }
@@ -89,6 +93,11 @@ namespace SelnoLia.Tests {
                 Destination cloud; var store = Profile(server, out cloud); var api = new CloudClient(cloud); var web = new CloudClient(server.SignedIn());
                 SharedTransferControls.Sync(store, api);
                 Action<Action<TransferControlsDialog>> dialog = act => { using (var d = new TransferControlsDialog(store)) act(d); Until(() => store.GetSettings().PendingTransferPolicy == "", "uložení na server"); };
+                // A chunk is held to the shared upload rate: 0.01 MB/s makes a chunk of 4096 B take about 0.4 s
+                var upload = CloudClient.Text(api.Call("/api/upload", new { name = "limit.bin", parent_id = cloud.Root, accountId = server.StorageId, size = 2 * server.ChunkSize, fingerprint = "sha256:0", verificationMode = "quick" }, "POST"), "id");
+                var clock = System.Diagnostics.Stopwatch.StartNew(); api.Part(upload, 0, new byte[server.ChunkSize]); long unlimited = clock.ElapsedMilliseconds;
+                dialog(d => { ((NumericUpDown)d.Controls.Find("upload-rate", true)[0]).Value = 0.01M; Press(d, "Uložit limity"); });
+                clock.Restart(); api.Part(upload, 1, new byte[server.ChunkSize]); Assert.InRange(clock.ElapsedMilliseconds, unlimited + 300, 5000);
                 dialog(d => { ((NumericUpDown)d.Controls.Find("pause-hours", true)[0]).Value = 3; Press(d, "Pozastavit na počet hodin"); });
                 var s = store.GetSettings(); var p = Policy(web); double hours = (p.pauseUntil - (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds) / 3600;
                 Assert.True(p.paused); Assert.InRange(hours, 2.9, 3); Assert.False(s.Running); Assert.Equal(p.pauseUntil, s.PauseUntil); Assert.StartsWith("Pozastaveno do ", SharedTransferControls.PauseDescription(s));
