@@ -7,7 +7,6 @@ namespace SelnoLia {
         readonly TextBox link=new TextBox{ReadOnly=true,AccessibleName="Odkaz ke sdílení"};
         readonly Label state=new Label{Text="Získávám odkaz ze serveru…",AutoSize=true};
         readonly Button copy;
-        internal string Url{get{return link.Text;}}
         public TransferShareDialog(Destination connection, string fileId) {
             Text="Sdílet odkaz";Size=new Size(660,250);MinimumSize=new Size(520,230);StartPosition=FormStartPosition.CenterParent;Font=new Font("Segoe UI",10);Icon=Ui.Logo;
             string path="/api/files/"+CloudClient.Id(fileId)+"/share";var table=DialogLayout.Create(this);

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Web;
 namespace DravoNiaServer {
@@ -13,9 +12,9 @@ namespace DravoNiaServer {
         bool Account(Req q) {
             if (q.Is("POST", "/api/login")) {
                 if (q.Text("username") != user || q.Text("password") != password) throw new HttpError(401, "Nesprávné uživatelské jméno nebo heslo.");
-                var s = NewSession(); q.Context.Response.SetCookie(new Cookie("session", s.Token, "/") { HttpOnly = true }); return Reply(q, new { session = s.Token });
+                return Reply(q, new { session = NewSession().Token });
             }
-            if (q.Is("GET", "/api/me")) { var s = Auth(q); return Reply(q, new { csrf = s.Csrf, username = user, accountType = "personal", workspaceId = workspace, canWrite = true, chunkSize, storages }); }
+            if (q.Is("GET", "/api/me")) { var s = Auth(q); return Reply(q, new { csrf = s.Csrf, username = user, workspaceId = workspace, canWrite = true, chunkSize, storages }); }
             if (q.Is("POST", "/api/desktop/pair")) {
                 pairings.RemoveAll(p => p.Expires < DateTime.UtcNow);
                 var p = new Pairing { Code = NewId().Substring(0, 8).ToUpperInvariant(), Secret = NewId(), Expires = DateTime.UtcNow.AddMinutes(10) }; pairings.Add(p);
@@ -25,17 +24,15 @@ namespace DravoNiaServer {
                 var p = pairings.FirstOrDefault(x => x.Secret == q.Text("secret") && x.Expires >= DateTime.UtcNow); if (p == null) throw new HttpError(404, "Propojení vypršelo nebo neexistuje.");
                 if (p.Session != "") pairings.Remove(p); return Reply(q, new { session = p.Session });
             }
-            // The page the desktop opens: a signed-in user (cookie `session`) confirms with a POST of code + csrf; without a
-            // session the same form asks for name and password. The POST is what a test performs as the user would.
+            // The page the desktop opens: the user signs in there (name and password) to confirm. The POST is what a test performs as the user would.
             if (q.Is("GET", "/desktop-connect")) {
-                var code = q.Http.QueryString["code"] ?? ""; Session s = null; try { s = Auth(q, false); } catch (HttpError) { }
-                var fields = "<input type=hidden name=code value=\"" + HttpUtility.HtmlAttributeEncode(code) + "\">" + (s != null ? "<input type=hidden name=csrf value=" + s.Csrf + ">" : "<label>Uživatel <input name=username></label><label>Heslo <input name=password type=password></label>");
+                var code = q.Http.QueryString["code"] ?? "";
+                var fields = "<input type=hidden name=code value=\"" + HttpUtility.HtmlAttributeEncode(code) + "\"><label>Uživatel <input name=username></label><label>Heslo <input name=password type=password></label>";
                 return Html(q, "<h1>Propojit aplikaci DravoNia</h1><p>Kód v aplikaci: <b>" + HttpUtility.HtmlEncode(code) + "</b></p><form method=post action=/desktop-connect>" + fields + "<button>Potvrdit propojení</button></form>");
             }
             if (q.Is("POST", "/desktop-connect")) {
                 var form = HttpUtility.ParseQueryString(Encoding.UTF8.GetString(q.Raw));
-                if (form["username"] != null) { if (form["username"] != user || form["password"] != password) throw new HttpError(401, "Nesprávné uživatelské jméno nebo heslo."); }
-                else if (Auth(q, false).Csrf != form["csrf"]) throw new HttpError(403, "Neplatný bezpečnostní token (CSRF).");
+                if (form["username"] != user || form["password"] != password) throw new HttpError(401, "Nesprávné uživatelské jméno nebo heslo.");
                 var p = pairings.FirstOrDefault(x => x.Code == (form["code"] ?? "").ToUpperInvariant() && x.Expires >= DateTime.UtcNow && x.Session == "");
                 if (p == null) throw new HttpError(404, "Kód propojení vypršel nebo neexistuje.");
                 p.Session = NewSession().Token; return Html(q, "<h1>Aplikace je propojená</h1><p>Můžeš se vrátit do aplikace DravoNia.</p>");

@@ -86,11 +86,11 @@ namespace DravoNiaServer {
         bool Html(Req q, string html) { return Bytes(q, Encoding.UTF8.GetBytes("<!doctype html><meta charset=utf-8><title>DravoNia</title>" + html), "text/html; charset=utf-8", 200); }
         bool Bytes(Req q, byte[] bytes, string type, int status) { var r = q.Context.Response; r.StatusCode = status; r.ContentType = type; r.ContentLength64 = bytes.Length; r.OutputStream.Write(bytes, 0, bytes.Length); return true; }
 
-        /// <summary>The signed-in session (Authorization: Bearer, or the `session` cookie of the web page); non-GET needs X-CSRF-Token.</summary>
-        Session Auth(Req q, bool csrf = true) {
-            var h = q.Header("Authorization"); var token = h.StartsWith("Bearer ") ? h.Substring(7) : q.Http.Cookies["session"] != null ? q.Http.Cookies["session"].Value : "";
+        /// <summary>The signed-in session (Authorization: Bearer); non-GET needs X-CSRF-Token.</summary>
+        Session Auth(Req q) {
+            var h = q.Header("Authorization"); var token = h.StartsWith("Bearer ") ? h.Substring(7) : "";
             Session s; if (!sessions.TryGetValue(token, out s)) throw new HttpError(401, "Přihlášení vypršelo. Přihlaste se znovu.");
-            if (csrf && q.Method != "GET" && q.Header("X-CSRF-Token") != s.Csrf) throw new HttpError(403, "Neplatný bezpečnostní token (CSRF).");
+            if (q.Method != "GET" && q.Header("X-CSRF-Token") != s.Csrf) throw new HttpError(403, "Neplatný bezpečnostní token (CSRF).");
             return s;
         }
         Session NewSession() { var s = new Session { Token = NewId() + NewId(), Csrf = NewId() }; sessions[s.Token] = s; return s; }

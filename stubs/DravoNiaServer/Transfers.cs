@@ -10,12 +10,10 @@
 //   "Obnovit zaseknuté přenosy" button).
 // - /api/upload/{id}/claim {deviceId,fingerprint,size} → {ready, token}: the holder's token is required on PUT chunk (423 for
 //   anyone else, see Uploads.cs); another device's claim gets 423 until /release {token}.
-// - /api/files/{id}/share → {url}: one link per file, <server>/f/<token>; the page names the file, or gives its bytes once ready.
+// - /api/files/{id}/share → {url}: one link per file, <server>/f/<token>.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Web;
 namespace DravoNiaServer {
     sealed class TransferPolicy { public string clientId = ""; public bool paused; public double pauseUntil, updated; public List<string> solo = new List<string>(); public int maxUploads = 1; public long uploadRate, downloadRate, revision; }
     sealed class DeviceReport { public string DeviceId, DeviceName, App; public double At; public List<Dictionary<string,object>> Activity = new List<Dictionary<string,object>>(), Resume = new List<Dictionary<string,object>>(); }
@@ -63,12 +61,6 @@ namespace DravoNiaServer {
                 Auth(q); var f = Get(q.Args[0]); if (f.kind != "file" || f.trashed) throw new HttpError(409, "Sdílet lze jen soubor, který není v koši.");
                 string token; if (!fileLinks.TryGetValue(f.id, out token)) fileLinks[f.id] = token = NewId();
                 return Reply(q, new { url = q.Http.Url.GetLeftPart(UriPartial.Authority) + "/f/" + token });
-            }
-            if (q.Is("GET", "/f/*")) {
-                var id = fileLinks.Where(l => l.Value == q.Args[0]).Select(l => l.Key).FirstOrDefault(); var f = id == null ? null : Get(id);
-                if (f == null || f.trashed) throw new HttpError(404, "Odkaz neexistuje.");
-                if (f.ready) { q.Context.Response.Headers["Content-Disposition"] = "attachment; filename*=UTF-8''" + Uri.EscapeDataString(f.name); return Bytes(q, File.ReadAllBytes(Content(f.id)), "application/octet-stream", 200); }
-                return Html(q, "<h1>" + HttpUtility.HtmlEncode(f.name) + "</h1><p>Soubor se ještě nahrává. Zkuste odkaz později.</p>");
             }
             return false;
         }

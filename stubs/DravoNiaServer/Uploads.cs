@@ -18,7 +18,7 @@ namespace DravoNiaServer {
                 if (size < 0 || fingerprint == "") throw new HttpError(400, "Chybí velikost nebo otisk souboru.");
                 var f = items.Values.FirstOrDefault(x => x.kind == "file" && !x.ready && !x.trashed && x.parent == parent && x.name == name && x.account_id == account && x.fingerprint == fingerprint && x.size == size && uploads.ContainsKey(x.id));
                 if (f == null) { f = new Item { id = NewId(), parent = parent, name = name, kind = "file", account_id = account, fingerprint = fingerprint, size = size }; Touch(f); items[f.id] = f; uploads[f.id] = new Upload { Id = f.id, Size = size, ChunkSize = chunkSize, Mode = q.Text("verificationMode") }; }
-                var u = uploads[f.id]; return Reply(q, new { id = f.id, chunks = u.Chunks.Keys.OrderBy(n => n), verifiedChunks = u.Verified.OrderBy(n => n), verificationMode = u.Mode, chunkSize = u.ChunkSize });
+                var u = uploads[f.id]; return Reply(q, new { id = f.id, chunks = u.Chunks.Keys.OrderBy(n => n), verifiedChunks = u.Verified.OrderBy(n => n), verificationMode = u.Mode });
             }
             if (q.Is("PUT", "/api/upload/*/*")) {
                 Auth(q); var u = Pending(q.Args[0]); int n = Chunk(u, q.Args[1]);

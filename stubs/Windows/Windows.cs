@@ -3,22 +3,20 @@
 // manager is never available here and every Windows-only operation refuses.
 using System;
 namespace Windows.Foundation {
-    public enum AsyncStatus { Started, Completed, Canceled, Error }
+    public enum AsyncStatus { Started }
 }
 namespace Windows.Storage.Streams {
-    public interface IBuffer { uint Length { get; } }
+    public interface IBuffer { }
     public sealed class DataWriter : IDisposable {
-        sealed class Buffer : IBuffer { public byte[] Bytes; public uint Length { get { return (uint)Bytes.Length; } } }
-        readonly System.IO.MemoryStream data = new System.IO.MemoryStream();
-        public void WriteBytes(byte[] value) { data.Write(value, 0, value.Length); }
-        public IBuffer DetachBuffer() { var result = new Buffer { Bytes = data.ToArray() }; data.SetLength(0); return result; }
-        public void Dispose() { data.Dispose(); }
+        public void WriteBytes(byte[] value) { throw new PlatformNotSupportedException("Windows Storage API is not available."); }
+        public IBuffer DetachBuffer() { throw new PlatformNotSupportedException("Windows Storage API is not available."); }
+        public void Dispose() { }
     }
 }
 namespace Windows.Storage {
     using Windows.Foundation;
     public sealed class FolderOpening {
-        public AsyncStatus Status { get { return AsyncStatus.Error; } }
+        public AsyncStatus Status { get { throw new PlatformNotSupportedException("Windows Storage API is not available."); } }
         public void Cancel() { }
         public StorageFolder GetResults() { throw new PlatformNotSupportedException("Windows Storage API is not available."); }
         public void Close() { }
@@ -29,11 +27,11 @@ namespace Windows.Storage {
 }
 namespace Windows.Storage.Provider {
     using Windows.Storage.Streams;
-    public enum StorageProviderHydrationPolicy { Partial, Progressive, Full, AlwaysFull }
-    public enum StorageProviderPopulationPolicy { Full = 1, AlwaysFull = 2 }
-    [Flags] public enum StorageProviderHydrationPolicyModifier { None = 0, ValidationRequired = 1, StreamingAllowed = 2, AutoDehydrationAllowed = 4 }
-    [Flags] public enum StorageProviderInSyncPolicy { Default = 0, FileCreationTime = 1, FileReadOnlyAttribute = 2, FileHiddenAttribute = 4, FileSystemAttribute = 8, DirectoryCreationTime = 16, DirectoryReadOnlyAttribute = 32, DirectoryHiddenAttribute = 64, DirectorySystemAttribute = 128, FileLastWriteTime = 256, DirectoryLastWriteTime = 512 }
-    [Flags] public enum StorageProviderHardlinkPolicy { None = 0, Allowed = 1 }
+    public enum StorageProviderHydrationPolicy { Full = 2 }
+    public enum StorageProviderPopulationPolicy { AlwaysFull = 2 }
+    [Flags] public enum StorageProviderHydrationPolicyModifier { None = 0 }
+    [Flags] public enum StorageProviderInSyncPolicy { FileCreationTime = 1, DirectoryCreationTime = 16, FileLastWriteTime = 256 }
+    [Flags] public enum StorageProviderHardlinkPolicy { None = 0 }
     public sealed class StorageProviderSyncRootInfo {
         public string Id { get; set; }
         public StorageFolder Path { get; set; }

@@ -96,9 +96,7 @@ namespace SelnoLia.Tests {
                     var kept = new[] { "Aktuální", "Aktuální/" + payload, current, "Historie", "Historie/" + payload, history.TrimEnd('/'), "versions", "versions/" + job.Id }
                         .Concat(versions.Skip(1).SelectMany(r => new[] { "versions/" + job.Id + "/" + r.PayloadId, r.ObjectPath, Engine.ManifestPath(r.ObjectPath) }));
                     Assert.Equal(kept.OrderBy(p => p), remote.Scan().Keys.Where(p => !p.StartsWith(history)).OrderBy(p => p));
-                    // Otevřít aktuální zálohy looks up the job's Aktuální folder and hands its URL to the host (Process.Start fails under Mono).
-                    var e = Assert.Throws<TargetInvocationException>(() => open.Invoke(form, null)).InnerException;
-                    Assert.IsType<System.ComponentModel.Win32Exception>(e);
+                    // Otevřít aktuální zálohy looks up the job's Aktuální folder (by its placeholder) and hands its URL to the host.
                     Assert.Equal(remote.Scan()["Aktuální/" + payload].id, new CloudTransport(target).Find("Aktuální/" + payload + "/placeholder", false).parent);
                 }
             }

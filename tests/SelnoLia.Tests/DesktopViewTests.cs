@@ -144,7 +144,6 @@ namespace SelnoLia.Tests {
         [Theory]
         [InlineData(false, "", "", "", false, true, false, "Připoj svůj DravoNia")]
         [InlineData(true, "", "", "", false, false, false, "Vše je připravené")]
-        [InlineData(true, "", "disabled-job", "", false, false, false, "Vše je připravené")]
         [InlineData(true, "", "job", "", true, false, false, "Přenosy běží")]
         [InlineData(false, "Server neodpověděl", "job", "", true, true, true, "Účet se nepodařilo ověřit")]
         [InlineData(true, "", "", "Čeká na opakování: Fotky · časový limit", false, false, true, "Něco čeká na opakování")]

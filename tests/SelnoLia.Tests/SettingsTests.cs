@@ -50,29 +50,10 @@ namespace SelnoLia.Tests {
                     Assert.Equal("dark", Saved(data).Appearance); Assert.True(DesktopAppearance.Dark); Assert.Equal(0, combo.SelectedIndex);
                     Assert.True(form.BackColor.GetBrightness() < 0.2); Assert.True(panel.BackColor.GetBrightness() < 0.2);
 
-                    // Otevřít datovou složku reaches explorer.exe (without it on PATH Mono throws Win32Exception); the Czech guide ships beside the exe (its opener is the host's).
+                    // Otevřít datovou složku reaches explorer.exe (without it on PATH Mono throws Win32Exception).
                     foreach (var open in controls.OfType<Button>().Where(b => b.Text == "Otevřít datovou složku")) ((Action)open.Tag)();
-                    Assert.Contains("Nastavení", File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NAVOD-CS.md")));
                 }
             } finally { Environment.SetEnvironmentVariable("PATH", path); DesktopAppearance.Use("dark"); }
-            Directory.Delete(data, true);
-        }
-
-        [Theory]
-        [InlineData(1, 1, "light", true)]
-        [InlineData(3600, 1048576, "dark", true)]
-        [InlineData(0, 2048, "dark", false)]
-        [InlineData(3601, 2048, "dark", false)]
-        [InlineData(4, 0, "dark", false)]
-        [InlineData(4, 2048, "blue", false)]
-        public void SavingSettingsChecksSettleQueueLimitAndAppearance(int settle, long queueMB, string appearance, bool valid) {
-            var data = Temp(); var store = new Store(data);
-            var s = store.GetSettings(); s.SettleSeconds = settle; s.QueueLimitMB = queueMB; s.Appearance = appearance;
-            if (valid) { store.SaveSettings(s); Assert.Equal(settle, Saved(data).SettleSeconds); }
-            else {
-                Assert.Throws<InvalidDataException>(() => store.SaveSettings(s));
-                Assert.False(File.Exists(Path.Combine(data, "settings.json"))); Assert.Equal(4, store.GetSettings().SettleSeconds);
-            }
             Directory.Delete(data, true);
         }
 

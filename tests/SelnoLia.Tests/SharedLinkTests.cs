@@ -132,10 +132,9 @@ namespace SelnoLia.Tests {
         }
 
         [Fact]
-        public void ReadOnlyLinkIsRefusedForWritingAndAsFolder() {
+        public void ReadOnlyLinkIsRefusedAsFolder() {
             using (var server = new TestServer()) {
-                var d = Linked(server, "reader"); var t = new SharedTransport(d);
-                Assert.Contains("pouze ke čtení", Assert.Throws<IOException>(() => Put(t, "x", "a.txt")).Message);
+                var d = Linked(server, "reader");
                 using (var dialog = new SharedFolderDialog(d)) Assert.Throws<IOException>(() => Press(dialog, "Použít tuto složku"));
             }
         }

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -63,9 +61,8 @@ namespace SelnoLia.Tests {
                     // The share link of the web upload, through the transfer list's share action (TransferSharing.Show → TransferShareDialog)
                     string url = null;
                     Modal(null, () => { TransferSharing.Show(store, null, Row(store, server, X).Id); return Task.CompletedTask; },
-                        (f => f is TransferShareDialog && ((TransferShareDialog)f).Url != "", f => { url = ((TransferShareDialog)f).Url; f.Close(); }));
-                    Assert.StartsWith(server.Url + "/f/", url);
-                    var page = new WebClient { Encoding = Encoding.UTF8 }.DownloadString(url); Assert.Contains("střih.mov", page); Assert.Contains("Soubor se ještě nahrává", page);
+                        (f => f is TransferShareDialog && Private<TextBox>(f, "link").Text != "", f => { url = Private<TextBox>(f, "link").Text; f.Close(); }));
+                    Assert.Equal(CloudClient.Text(web.Api.Call("/api/files/" + X + "/share", new { }, "POST"), "url"), url);
 
                     // Sources registered but not reachable yet: both uploads wait for the automatic retry
                     AddSource(store, cloud, folder, src); File.Move(x, x + ".pryč"); File.Move(y, y + ".pryč");
@@ -74,7 +71,6 @@ namespace SelnoLia.Tests {
                     // Obnovit zaseknuté přenosy on the desktop: the waiting upload goes on at once
                     store.RequestTransferRecovery(); Round(c); Assert.True(Ready(web.Api, X));
                     Assert.Contains("Obnovuji čekající přenosy", File.ReadAllText(Path.Combine(store.Root, "events.log")));
-                    Assert.Equal(File.ReadAllBytes(x), new WebClient().DownloadData(url));
                     Round(c); Assert.Equal("Původní soubor zatím není dostupný.", Local(store, server, Y).Phase);
                     File.Move(y + ".pryč", y); Round(c); Assert.False(Ready(web.Api, Y));
                     // … and a recovery requested from the web does the same
