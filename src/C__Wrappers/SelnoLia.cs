@@ -117,7 +117,7 @@ namespace SelnoLia {
             working.Name = name.Text.Trim();
             working.Kind = kind.SelectedIndex == 0 ? "cloud" : kind.SelectedIndex == 1 ? "shared" : kind.SelectedIndex == 2 ? "local" : "rclone";
             if (kind.SelectedIndex < 2) {
-                working.ServerUrl = CloudClient.ValidateOrigin(server.Text.Trim()).GetLeftPart(UriPartial.Authority);
+                Client();
                 if (accounts.SelectedIndex >= 0 && accounts.SelectedIndex < storages.Count) { working.CloudAccountId = storages[accounts.SelectedIndex].id; working.CloudAccountName = storages[accounts.SelectedIndex].name; } if (working.Kind == "shared") new SharedTransport(working).RequireWrite();
             }
             else {

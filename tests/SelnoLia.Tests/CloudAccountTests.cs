@@ -77,6 +77,10 @@ namespace SelnoLia.Tests {
                 var probe = new CloudClient(result).Files().Single(f => f.kind == "file");
                 Assert.True(probe.ready && probe.trashed && probe.account_id == server.OtherStorageId);
                 Assert.Equal("_connection-tests", new CloudClient(result).Files().Single(f => f.id == probe.parent).name);
+                using (var edit = new TargetDialog(result)) { // another address keeps no session, account or folder of this one
+                    Private<TextBox>(edit, "server").Text = "http://localhost:9";
+                    Assert.Throws<InvalidDataException>(() => Press(edit, "Uložit")); Assert.Equal("", Private<Destination>(edit, "working").ProtectedSession);
+                }
             }
         }
     

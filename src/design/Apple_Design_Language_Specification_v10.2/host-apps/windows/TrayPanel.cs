@@ -396,7 +396,7 @@ namespace SelnoLia {
       menu.Opening += (sender, args) => { menuOpen = true; };
       menu.Closed += (sender, args) => { menuOpen = false; BeginInvoke(new Action(() => menu.Dispose())); };
       DesktopAppearance.Menu(menu);
-      menu.Show(pause, new Point(0, pause.Height));
+      menu.Show(pauseDuration, new Point(0, pauseDuration.Height));
     }
     private void ModalAction(Action action) {
       dialogOpen = true;
