@@ -30,7 +30,7 @@ namespace SelnoLia {
    if(signature==publication.Signature)return;
    var remote=new ManagedSyncRemote(target); var files=remote.Scan();
    var api=new CloudTransport(target);
-   string payload=Safety.StorageName(job.Name)+"-"+job.Id;
+   string jobFolder=Safety.StorageName(job.Name)+"-"+job.Id;
    var desired=new HashSet<string>();var orphaned=new List<VersionRecord>();
    foreach(var group in records.GroupBy(r=>r.Source,StringComparer.OrdinalIgnoreCase)) {
     var keep=Keep(group,job.PreviousVersions);
@@ -40,31 +40,31 @@ namespace SelnoLia {
      var source=api.Find(r.ObjectPath,false);
      if(source==null||!source.ready||source.fingerprint!=r.Sha256+":"+r.Length)throw new IOException("Historická kopie není ověřená. Starší verze zůstávají zachované.");
      string rel=r.RelativePath.Replace('\\','/');Safety.CombineSafe(store.Root,rel);
-     string group2=r.Id==keep[0].Id?"Aktuální/"+payload+"/"+rel:"Historie/"+payload+"/"+rel.Substring(0,rel.Length-Path.GetExtension(rel).Length)+"/"+DateTime.Parse(r.CapturedUtc,null,System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime().ToString("yyyy-MM-dd_HH-mm-ss")+"_"+r.Sha256.Substring(0,12)+Path.GetExtension(rel);
-     desired.Add(group2);
-     var old=publication.Items.FirstOrDefault(x=>x.Record==r.Id&&x.Path==group2);
-     CloudFile existing;if(!files.TryGetValue(group2,out existing)||old==null||existing.id!=old.File||!existing.ready||existing.fingerprint!=r.Sha256+":"+r.Length) {
-      string token=Safety.TextHash(job.Id+target.Id+r.Id+group2).Substring(0,32);
+     string publishedPath=r.Id==keep[0].Id?"Aktuální/"+jobFolder+"/"+rel:"Historie/"+jobFolder+"/"+rel.Substring(0,rel.Length-Path.GetExtension(rel).Length)+"/"+DateTime.Parse(r.CapturedUtc,null,System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime().ToString("yyyy-MM-dd_HH-mm-ss")+"_"+r.Sha256.Substring(0,12)+Path.GetExtension(rel);
+     desired.Add(publishedPath);
+     var old=publication.Items.FirstOrDefault(x=>x.Record==r.Id&&x.Path==publishedPath);
+     CloudFile existing;if(!files.TryGetValue(publishedPath,out existing)||old==null||existing.id!=old.File||!existing.ready||existing.fingerprint!=r.Sha256+":"+r.Length) {
+      string token=Safety.TextHash(job.Id+target.Id+r.Id+publishedPath).Substring(0,32);
       var recovered=remote.Recover(token);
       if(recovered==null) {
-       if(existing!=null&&!publication.Items.Any(x=>x.Path==group2&&x.File==existing.id&&existing.fingerprint==x.Hash+":"+existing.size))throw new IOException("V cíli je jiný soubor. Nebyl přepsán: "+group2);
+       if(existing!=null&&!publication.Items.Any(x=>x.Path==publishedPath&&x.File==existing.id&&existing.fingerprint==x.Hash+":"+existing.size))throw new IOException("V cíli je jiný soubor. Nebyl přepsán: "+publishedPath);
        string temp=Path.Combine(store.Root,"queue",Guid.NewGuid().ToString("N")+".publication.tmp");
        try {
         api.Get(r.ObjectPath,temp,()=>!store.GetSettings().Running,null);
         if(Safety.Hash(temp)!=r.Sha256)throw new IOException("Kontrolní součet stažené zálohy nesouhlasí.");
         if(!store.GetSettings().Running)throw new OperationCanceledException();
-        recovered=remote.Put(group2,temp,r.Sha256,token,existing);
+        recovered=remote.Put(publishedPath,temp,r.Sha256,token,existing);
        } finally {
         if(File.Exists(temp))File.Delete(temp);
        }
       }
       var check=remote.Scan();CloudFile created;
-      if(!check.TryGetValue(group2,out created)||created.id!=recovered.id)throw new IOException("Publikovaná kopie byla přesunuta nebo odstraněna. Starší verze zůstávají.");
+      if(!check.TryGetValue(publishedPath,out created)||created.id!=recovered.id)throw new IOException("Publikovaná kopie byla přesunuta nebo odstraněna. Starší verze zůstávají.");
       if(!recovered.ready||recovered.fingerprint!=r.Sha256+":"+r.Length)throw new IOException("Cloud nepotvrdil aktuální kopii.");
-      publication.Items.RemoveAll(x=>x.Path==group2);
-      publication.Items.Add(new BackupPublication{Record=r.Id,Path=group2,File=recovered.id,Hash=r.Sha256});
+      publication.Items.RemoveAll(x=>x.Path==publishedPath);
+      publication.Items.Add(new BackupPublication{Record=r.Id,Path=publishedPath,File=recovered.id,Hash=r.Sha256});
       Json.Atomic(state,publication);
-      files[group2]=recovered;
+      files[publishedPath]=recovered;
      }
     }
     orphaned.AddRange(group.Where(r=>!keep.Any(k=>k.Id==r.Id)));
@@ -83,8 +83,7 @@ namespace SelnoLia {
     string owner="versions/"+job.Id+"/"+(string.IsNullOrEmpty(old.PayloadId)?old.Id:old.PayloadId)+"/";
     if(!old.ObjectPath.StartsWith(owner,StringComparison.Ordinal))throw new IOException("Nelze potvrdit vlastníka historické složky.");
     string payloadFolder=owner.TrimEnd('/');
-    foreach(string part in payloadFolder.Split('/')) {
-     string name=part;
+    foreach(string name in payloadFolder.Split('/')) {
      current=cloud.SingleOrDefault(f=>f.parent==folder&&f.name==name&&f.kind=="folder"&&!f.external);
      if(current==null)throw new IOException("Historická složka není dostupná.");
      folder=current.id;

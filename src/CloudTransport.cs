@@ -89,9 +89,9 @@ namespace SelnoLia {
             var values = new HashSet<int>(); var list = raw as System.Collections.IEnumerable;
             if (list != null) foreach (var item in list) values.Add(Convert.ToInt32(item)); return values;
         }
-        public static byte[] ReadPart(FileStream stream, int number, int chunk) {
-            stream.Position = (long)number * chunk;
-            var buffer = new byte[(int)Math.Min(chunk, stream.Length-stream.Position)];
+        public static byte[] ReadPart(FileStream stream, int index, int chunkSize) {
+            stream.Position = (long)index * chunkSize;
+            var buffer = new byte[(int)Math.Min(chunkSize, stream.Length-stream.Position)];
             var read=0; while(read<buffer.Length){var n=stream.Read(buffer,read,buffer.Length-read);if(n==0)throw new EndOfStreamException();read+=n;}
             return buffer;
         }

@@ -53,14 +53,14 @@ public sealed class Engine : IDisposable {
     private void TransferLoop() { while (!stopping) { try { TransferTick(DateTime.UtcNow); } catch (Exception ex) { LastError = ex.Message; TryLog("Fronta: " + ex.Message); } Thread.Sleep(500); } }
     public void TransferTick(DateTime now) {
         if (stopping || !store.GetSettings().Running) return;
-        VersionRecord row = null; bool claimed = false;
+        VersionRecord row = null;
         lock (transferGate) { row = store.Versions().Where(r => r.Status == "Pending" && !activeTargets.Contains(r.Target.Id) && (string.IsNullOrEmpty(r.NextAttemptUtc) || string.CompareOrdinal(r.NextAttemptUtc, now.ToString("o")) <= 0)).OrderBy(r => r.CapturedUtc).FirstOrDefault(); if (row != null) activeTargets.Add(row.Target.Id); }
         if (row == null) { MaintainPublication(now); return; }
         try { Upload(row, now); } finally { lock(transferGate) activeTargets.Remove(row.Target.Id); }
     }
     private void MaintainPublication(DateTime now) {
         var settings=store.GetSettings();
-        foreach(var job in settings.Jobs.Where(j=>j.Enabled && j.ReadableHistory)) { foreach(var targetId in Safety.TargetsFor(job)) { var d=settings.Targets.FirstOrDefault(t=>t.Id==targetId && t.Kind=="cloud"); if(d==null) continue; string mk=job.Id+targetId; lock(transferGate) { if(activeTargets.Contains(targetId) || (nextPublication.TryGetValue(mk,out var due)&&due>now)) continue; activeTargets.Add(targetId); nextPublication[mk]=now.AddSeconds(60);} try {BackupPublisher.Maintain(store,job,d); JobStatus[job.Id]="Aktuální kopie + "+job.PreviousVersions+" starší · ověřeno";} catch(Exception ex){JobStatus[job.Id]="Přehled záloh čeká: "+ex.Message;TryLog("Přehled záloh: "+ex.Message);} finally {lock(transferGate)activeTargets.Remove(targetId);} return; } }
+        foreach(var job in settings.Jobs.Where(j=>j.Enabled && j.ReadableHistory)) { foreach(var targetId in Safety.TargetsFor(job)) { var d=settings.Targets.FirstOrDefault(t=>t.Id==targetId && t.Kind=="cloud"); if(d==null) continue; string publicationKey=job.Id+targetId; lock(transferGate) { if(activeTargets.Contains(targetId) || (nextPublication.TryGetValue(publicationKey,out var due)&&due>now)) continue; activeTargets.Add(targetId); nextPublication[publicationKey]=now.AddSeconds(60);} try {BackupPublisher.Maintain(store,job,d); JobStatus[job.Id]="Aktuální kopie + "+job.PreviousVersions+" starší · ověřeno";} catch(Exception ex){JobStatus[job.Id]="Přehled záloh čeká: "+ex.Message;TryLog("Přehled záloh: "+ex.Message);} finally {lock(transferGate)activeTargets.Remove(targetId);} return; } }
     }
     private static bool Covered(Dictionary<string, List<VersionRecord>> latest, BackupJob job, string path, long size, long ticks) {
         List<VersionRecord> old; if (!latest.TryGetValue(Key(job.Id, path), out old)) return false;
@@ -129,7 +129,7 @@ public sealed class Engine : IDisposable {
     private void Progress(long done,long total){Interlocked.Exchange(ref DoneBytes,done);Interlocked.Exchange(ref TotalBytes,total);}
     private void MakeWatchers(Settings s) { foreach (var j in s.Jobs.Where(x => x.Enabled && x.Mode == "watch")) { try { var root = j.Folder ? j.Source : Path.GetDirectoryName(j.Source); var w = new FileSystemWatcher(root) { IncludeSubdirectories = j.Folder && j.Recursive, NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite, InternalBufferSize = 32768 }; FileSystemEventHandler h = (a, e) => { rescan[j.Id] = 1; wake.Set(); }; w.Changed += h; w.Created += h; w.Renamed += (a, e) => { rescan[j.Id] = 1; wake.Set(); }; w.Error += (a, e) => { rescan[j.Id] = 1; JobStatus[j.Id] = "Výpadek watcheru; provádím úplnou kontrolu."; wake.Set(); }; w.EnableRaisingEvents = true; watchers.Add(w);} catch (Exception ex) { ReportJobError(j, "Sledování nedostupné; kontrola každých 60 s. " + ex.Message); } } }
     private void DisposeWatchers() { foreach (var w in watchers) w.Dispose(); watchers.Clear(); }
-    private void ReportJobError(BackupJob j, string message) { string old; string now = "Chyba: " + message; if (!JobStatus.TryGetValue(j.Id, out old) || old != now) TryLog(j.Name + ": " + message); LastError = message; JobStatus[j.Id] = now; }
+    private void ReportJobError(BackupJob j, string message) { string old; string status = "Chyba: " + message; if (!JobStatus.TryGetValue(j.Id, out old) || old != status) TryLog(j.Name + ": " + message); LastError = message; JobStatus[j.Id] = status; }
     private void TryLog(string message) { try { store.Log(message); } catch (IOException) { LastError = "Nelze zapsat deník."; } }
     public void Dispose() { stopping = true; wake.Set(); if (thread != null) thread.Join(10000); if (transferThread != null) transferThread.Join(10000); if (secondTransferThread != null) secondTransferThread.Join(10000); else DisposeWatchers(); }
     public static void Restore(Store store, VersionRecord r, string destination) {

@@ -67,11 +67,11 @@ public sealed class Store {
     catch (DirectoryNotFoundException) { return false; }
     Safety.Validate(recovered, Root);
     if (recovered.Targets.Count == 0 && recovered.Jobs.Count == 0 && recovered.SyncRules.Count == 0) return false;
-    var knownCatalog = new List<VersionRecord>();
+    var discovered = new List<VersionRecord>();
     foreach (var file in Directory.GetFiles(Catalog, "*.json")) { var r = Json.Decode<VersionRecord>(File.ReadAllText(file)); Guid g;
       if (r == null || r.Schema != 1 || !Guid.TryParseExact(r.Id, "N", out g) || r.Target == null || r.Length < 0 || string.IsNullOrEmpty(r.ObjectPath) || r.Sha256 == null || !Regex.IsMatch(r.Sha256, "^[a-f0-9]{64}$") || (r.Status != "Pending" && r.Status != "Complete")) throw new InvalidDataException("Poškozený katalog: " + file);
-      if (!versions.ContainsKey(r.Id)) knownCatalog.Add(r); }
-    foreach (var r in knownCatalog) versions.Add(r.Id, r);
+      if (!versions.ContainsKey(r.Id)) discovered.Add(r); }
+    foreach (var r in discovered) versions.Add(r.Id, r);
     settings = Json.Clone(recovered);
     initialEmptyConfiguration = false;
     return true;
@@ -80,7 +80,7 @@ public sealed class Store {
     if (s.SyncRules.Any(r => r.Materialization == "on-demand")) s.Schema = 2;
     Safety.Validate(s, Root);
     lock (gate) {
-      foreach (var location in versions.Values.Select(r => r.Target)) { var prior = s.Targets.FirstOrDefault(x => x.Id == location.Id); if (prior == null || prior.Kind != location.Kind || prior.Root != location.Root || prior.ServerUrl != location.ServerUrl || prior.CloudAccountId != location.CloudAccountId || prior.SharedLinkId != location.SharedLinkId) throw new InvalidDataException("Cíl má historii nebo frontu. Jeho účet a složku nelze změnit; přidejte nový cíl. Přihlášení lze obnovit."); }
+      foreach (var location in versions.Values.Select(r => r.Target)) { var proposed = s.Targets.FirstOrDefault(x => x.Id == location.Id); if (proposed == null || proposed.Kind != location.Kind || proposed.Root != location.Root || proposed.ServerUrl != location.ServerUrl || proposed.CloudAccountId != location.CloudAccountId || proposed.SharedLinkId != location.SharedLinkId) throw new InvalidDataException("Cíl má historii nebo frontu. Jeho účet a složku nelze změnit; přidejte nový cíl. Přihlášení lze obnovit."); }
       foreach (var prior in settings.SyncRules) { var changed = s.SyncRules.FirstOrDefault(x => x.Id == prior.Id);
         if (changed != null && (changed.LocalFolder != prior.LocalFolder || changed.Materialization != prior.Materialization) && Directory.Exists(Path.Combine(Root, "sync")) && Directory.GetFiles(Path.Combine(Root, "sync"), prior.Id + "-*.json").Length > 0) throw new InvalidDataException("Pravidlo má synchronizační stav. Pro jinou místní složku nebo režim přidejte nové pravidlo.");
         if (prior.Materialization == "on-demand" && Directory.Exists(prior.LocalFolder) && CloudFilesNative.Registered(prior.LocalFolder, prior.Id) && (changed == null || changed.Materialization != prior.Materialization || changed.LocalFolder != prior.LocalFolder || !changed.TargetIds.SequenceEqual(prior.TargetIds))) throw new InvalidDataException("Nejdřív odpoj složku tlačítkem Odpojit složku v části Složky v PC. Soubory zůstanou zachované.");
