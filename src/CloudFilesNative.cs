@@ -141,13 +141,13 @@ namespace SelnoLia
         {
             using(var handle=CreateFile(path,0x80,7,IntPtr.Zero,3,0x02200000,IntPtr.Zero))
             {
-                if(handle.IsInvalid)throw new IOException("Nelze přečíst stav cloudového souboru.",(Exception)new Win32Exception(Marshal.GetLastWin32Error()));
+                if(handle.IsInvalid)throw new IOException("Nelze přečíst stav cloudového souboru.",new Win32Exception(Marshal.GetLastWin32Error()));
                 AttributeTag tag;if(!GetFileInformationByHandleEx(handle,9,out tag,8))throw new Win32Exception(Marshal.GetLastWin32Error());
-                uint w32=CfGetPlaceholderStateFromAttributeTag(tag.Attributes,tag.Tag);
-                bool placeholder=w32!=uint.MaxValue&&(w32&1)!=0;
+                uint placeholderState=CfGetPlaceholderStateFromAttributeTag(tag.Attributes,tag.Tag);
+                bool placeholder=placeholderState!=uint.MaxValue&&(placeholderState&1)!=0;
                 // Only a non-placeholder reparse point is unsupported.
                 if((tag.Attributes&0x400)!=0&&!placeholder)throw new IOException("Cloudový kořen obsahuje nepodporovaný odkaz / junction.");
-                var state=new State{Placeholder=placeholder,Folder=(tag.Attributes&0x10)!=0,Partial=(w32&0x10)!=0,InSync=(w32&0x08)!=0};
+                var state=new State{Placeholder=placeholder,Folder=(tag.Attributes&0x10)!=0,Partial=(placeholderState&0x10)!=0,InSync=(placeholderState&0x08)!=0};
                 if(!placeholder)return state;
                 IntPtr info=Marshal.AllocHGlobal(8192);uint returned;
                 try
@@ -181,29 +181,29 @@ namespace SelnoLia
         }
         public static void Mark(string path, string identity)
         {
-            byte[] data = Encoding.UTF8.GetBytes(identity);IntPtr remote = Marshal.AllocHGlobal(data.Length);
+            byte[] data = Encoding.UTF8.GetBytes(identity);IntPtr identityPtr = Marshal.AllocHGlobal(data.Length);
             try
             {
-                Marshal.Copy(data, 0, remote, data.Length);
+                Marshal.Copy(data, 0, identityPtr, data.Length);
                 using(var file=new ProtectedFile(path,true,false))
                 {
                     var state=Inspect(path);
-                    if (!state.Placeholder) Check(CfConvertToPlaceholder(file.Handle, remote,(uint)data.Length,1,IntPtr.Zero,IntPtr.Zero), "Nelze označit dokončený soubor");
-                    else Check(CfUpdatePlaceholder(file.Handle, IntPtr.Zero, remote,(uint)data.Length, IntPtr.Zero, 0, 2, IntPtr.Zero, IntPtr.Zero), "Nelze potvrdit verzi placeholderu");
+                    if (!state.Placeholder) Check(CfConvertToPlaceholder(file.Handle, identityPtr,(uint)data.Length,1,IntPtr.Zero,IntPtr.Zero), "Nelze označit dokončený soubor");
+                    else Check(CfUpdatePlaceholder(file.Handle, IntPtr.Zero, identityPtr,(uint)data.Length, IntPtr.Zero, 0, 2, IntPtr.Zero, IntPtr.Zero), "Nelze potvrdit verzi placeholderu");
                 }
             }
-            finally { Marshal.FreeHGlobal(remote); }
+            finally { Marshal.FreeHGlobal(identityPtr); }
         }
         public static bool MarkVerified(string path,string identity,string expectedHash){
             using(var file=new ProtectedFile(path,true,false)){
                 if(!CfReferenceProtectedHandle(file.Handle))throw new IOException("Soubor se právě používá.");
                 try{
                     if(ReadProtected(CfGetWin32HandleFromProtectedHandle(file.Handle),null)!=expectedHash)return false;
-                    byte[] data=Encoding.UTF8.GetBytes(identity);IntPtr remote=Marshal.AllocHGlobal(data.Length);
-                    try{Marshal.Copy(data,0,remote,data.Length);var state=Inspect(path);
-                    if(state.Placeholder)Check(CfUpdatePlaceholder(file.Handle,IntPtr.Zero,remote,(uint)data.Length,IntPtr.Zero,0,2u,IntPtr.Zero,IntPtr.Zero),"Nelze potvrdit dokončenou verzi");
-                    else Check(CfConvertToPlaceholder(file.Handle,remote,(uint)data.Length,1,IntPtr.Zero,IntPtr.Zero),"Nelze převést dokončený soubor na placeholder");
-                    return true;}finally{Marshal.FreeHGlobal(remote);}
+                    byte[] data=Encoding.UTF8.GetBytes(identity);IntPtr identityPtr=Marshal.AllocHGlobal(data.Length);
+                    try{Marshal.Copy(data,0,identityPtr,data.Length);var state=Inspect(path);
+                    if(state.Placeholder)Check(CfUpdatePlaceholder(file.Handle,IntPtr.Zero,identityPtr,(uint)data.Length,IntPtr.Zero,0,2u,IntPtr.Zero,IntPtr.Zero),"Nelze potvrdit dokončenou verzi");
+                    else Check(CfConvertToPlaceholder(file.Handle,identityPtr,(uint)data.Length,1,IntPtr.Zero,IntPtr.Zero),"Nelze převést dokončený soubor na placeholder");
+                    return true;}finally{Marshal.FreeHGlobal(identityPtr);}
                 }finally{CfReleaseProtectedHandle(file.Handle);}
             }
         }
@@ -217,7 +217,7 @@ namespace SelnoLia
             {
                 var fresh=Inspect(path); // Recheck under the reparse guard.
                 if(!fresh.Placeholder||!fresh.InSync||!fresh.Partial||fresh.Identity!=identity)throw new IOException("Stav souboru se změnil; odstranění se automaticky zopakuje.");
-                int delete=1;if(!SetFileInformationByHandle(metadataOnly.DangerousGetHandle(),4,ref delete,4))throw new IOException("Odstranění cloudových metadat počká.",(Exception)new Win32Exception(Marshal.GetLastWin32Error()));
+                int delete=1;if(!SetFileInformationByHandle(metadataOnly.DangerousGetHandle(),4,ref delete,4))throw new IOException("Odstranění cloudových metadat počká.",new Win32Exception(Marshal.GetLastWin32Error()));
             }return;}
             using(var file=new ProtectedFile(path,true,true))
             {
@@ -232,13 +232,13 @@ namespace SelnoLia
                         string current;using(var output=new FileStream(recovery,FileMode.CreateNew,FileAccess.Write,FileShare.None)){current=ReadProtected(raw,output);output.Flush(true);}
                         if(string.IsNullOrEmpty(verifiedHash)||current!=verifiedHash)throw new IOException("Místní obsah neodpovídá ověřené kopii; zachován v recovery.");
                     }
-                    int delete=1;if(!SetFileInformationByHandle(raw,4,ref delete,4))throw new IOException("Smazání místní kopie počká.",(Exception)new Win32Exception(Marshal.GetLastWin32Error()));
+                    int delete=1;if(!SetFileInformationByHandle(raw,4,ref delete,4))throw new IOException("Smazání místní kopie počká.",new Win32Exception(Marshal.GetLastWin32Error()));
                 }finally{CfReleaseProtectedHandle(file.Handle);}
             }
         }
         private static Microsoft.Win32.SafeHandles.SafeFileHandle MetadataHandle(string path,uint access){
             var handle=CreateFile(path,access|0x80,0,IntPtr.Zero,3,0x02200000,IntPtr.Zero);
-            if(handle.IsInvalid){handle.Dispose();throw new IOException("Soubor se právě používá; změna metadat počká.",(Exception)new Win32Exception(Marshal.GetLastWin32Error()));}
+            if(handle.IsInvalid){handle.Dispose();throw new IOException("Soubor se právě používá; změna metadat počká.",new Win32Exception(Marshal.GetLastWin32Error()));}
             return handle;
         }
         public static void RevertResident(string path)

@@ -38,7 +38,7 @@ lock(gate){
 public List<HydrationActivity> Activity() { return liveRoots.Values.SelectMany(r=>r.Activity.Values).Select(Json.Clone).ToList(); }
 public void Detach(string ruleId){
  lock(gate){ Root root; if(!roots.TryGetValue(ruleId,out root)){ var settings=store.GetSettings(); var rule=settings.SyncRules.Single(r=>r.Id==ruleId); var target=settings.Targets.Single(t=>t.Id==rule.TargetIds.Single()); var files=new OnDemandFiles(store,rule,store.Resolve(target),()=>remoteFactory(store.Resolve(target)),downloader); root=new Root{Files=files,Engine=new SyncEngine(store,null,files),Target=Store.LocationOnly(target),Rule=Json.Clone(rule)}; roots.Add(ruleId,root); }
-  root.Files.DetachKeepingFiles(); var settings2=store.GetSettings(); settings2.SyncRules.RemoveAll(r=>r.Id==ruleId); store.SaveSettings(settings2); root.Engine.Dispose(); roots.Remove(ruleId); OnDemandFiles ignored; liveRoots.TryRemove(ruleId,out ignored); Status[ruleId]="Odpojeno · soubory zachované místně";
+  root.Files.DetachKeepingFiles(); var latest=store.GetSettings(); latest.SyncRules.RemoveAll(r=>r.Id==ruleId); store.SaveSettings(latest); root.Engine.Dispose(); roots.Remove(ruleId); OnDemandFiles ignored; liveRoots.TryRemove(ruleId,out ignored); Status[ruleId]="Odpojeno · soubory zachované místně";
 }}
 public void Dispose(){stopped=true; wake.Set(); if(thread!=null)thread.Join(10000); lock(gate){foreach(var root in roots.Values)root.Dispose(); roots.Clear();}}
 }

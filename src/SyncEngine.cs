@@ -132,8 +132,8 @@ namespace SelnoLia
         }
         string Acquire(VirtualVersion version, Func<bool> canceled, Action<long,long> progress)
         {
-            object gate = fileLocks.GetOrAdd(version.Token, _ => new object());
-            lock (gate) lock (store.VirtualCacheGate) {
+            object fileLock = fileLocks.GetOrAdd(version.Token, _ => new object());
+            lock (fileLock) lock (store.VirtualCacheGate) {
                 if (canceled()) throw new OperationCanceledException();
                 if (version.File.size > store.GetSettings().QueueLimitMB * 1024L * 1024L) throw new IOException("Soubor přesahuje nastavený limit místní pracovní fronty. Zvyšte limit v nastavení.");
                 string partialRoot = Path.Combine(store.Root, "virtual"); string cacheDirectory = Path.Combine(cache, version.Token);
@@ -159,8 +159,8 @@ namespace SelnoLia
             try {
                 request = Capture(info, parameters); if (request.Version.File.kind != "file" || request.Version.File.size != request.Native.FileSize) throw new IOException("Placeholder patří jiné velikosti souboru.");
                 if (!requests.TryAdd(request.Key, request)) return;
-                Interlocked.Increment(ref activeRequests); Request work = request;
-                ThreadPool.QueueUserWorkItem(_ => Hydrate(work));
+                Interlocked.Increment(ref activeRequests);
+                ThreadPool.QueueUserWorkItem(_ => Hydrate(request));
             } catch (Exception error) { if (request != null) FinishError(request, error); else FailCallback(info, parameters, 0, error); }
         }
         void FailCallback(IntPtr info, IntPtr parameters, int type, Exception error) {
@@ -204,11 +204,11 @@ namespace SelnoLia
         {
             Request request = null;
             try {
-                request = Capture(info, parameters, false); string destination = Marshal.PtrToStringUni(Marshal.ReadIntPtr(parameters, 16)); string volume = Marshal.PtrToStringUni(request.Native.VolumeDos); string win32 = destination.StartsWith("\\") && !destination.StartsWith("\\\\") ? volume + destination : destination; Request work = request; bool outside = !Safety.Within(win32, rule.LocalFolder);
+                request = Capture(info, parameters, false); string destination = Marshal.PtrToStringUni(Marshal.ReadIntPtr(parameters, 16)); string volume = Marshal.PtrToStringUni(request.Native.VolumeDos); string destinationPath = destination.StartsWith("\\") && !destination.StartsWith("\\\\") ? volume + destination : destination; bool outside = !Safety.Within(destinationPath, rule.LocalFolder);
                 ThreadPool.QueueUserWorkItem(_ => { try {
-                    foreach (string child in Scan().Where(p => p.Value == "file").Select(p => p.Key)) { CloudFilesNative.State state = CloudFilesNative.Inspect(PathFor(child)); if (!state.Placeholder || !state.Partial) continue; VirtualVersion version = Version(state.Identity); bool target = work.Version.File.kind == "file" ? version.Token == work.Version.Token : child.StartsWith(work.Version.Path + "/", StringComparison.OrdinalIgnoreCase); if (target) { if (outside) throw new IOException("Před přesunem mimo cloud nejdřív zvolte Dostupné offline. Soubory zůstaly zachované."); Acquire(version, () => stopped, null); } }
-                    Complete(work, 7, 0, IntPtr.Zero, 0, 0);
-                } catch (Exception error) { try { Complete(work, 7, unchecked((int)0xC000CF12), IntPtr.Zero, 0, 0); } catch (Exception) { } store.Log("Přesun cloudového souboru: " + error.Message); } });
+                    foreach (string child in Scan().Where(p => p.Value == "file").Select(p => p.Key)) { CloudFilesNative.State state = CloudFilesNative.Inspect(PathFor(child)); if (!state.Placeholder || !state.Partial) continue; VirtualVersion version = Version(state.Identity); bool target = request.Version.File.kind == "file" ? version.Token == request.Version.Token : child.StartsWith(request.Version.Path + "/", StringComparison.OrdinalIgnoreCase); if (target) { if (outside) throw new IOException("Před přesunem mimo cloud nejdřív zvolte Dostupné offline. Soubory zůstaly zachované."); Acquire(version, () => stopped, null); } }
+                    Complete(request, 7, 0, IntPtr.Zero, 0, 0);
+                } catch (Exception error) { try { Complete(request, 7, unchecked((int)0xC000CF12), IntPtr.Zero, 0, 0); } catch (Exception) { } store.Log("Přesun cloudového souboru: " + error.Message); } });
             } catch (Exception error) { if (request != null) { try { Complete(request, 7, unchecked((int)0xC000CF12), IntPtr.Zero, 0, 0); } catch (Exception) { } } else FailCallback(info, parameters, 7, error); }
         }
         public void ApplyPinIntent()
