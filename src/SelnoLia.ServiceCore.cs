@@ -51,9 +51,9 @@ namespace SelnoLia
             for(int i=0;i<6;i++)layout.RowStyles.Add(new RowStyle(i==4?SizeType.Percent:SizeType.AutoSize,i==4?100:0)); layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
             Controls.Add(layout);
             layout.Controls.Add(new Label{Text="Co se bude zálohovat",Font=new Font(Font.FontFamily,19,FontStyle.Bold),AutoSize=true},0,0);
-            var when=new TextBox{Multiline=true,ReadOnly=true,BorderStyle=BorderStyle.None,BackColor=BackColor,ForeColor=ForeColor,Height=70,Dock=DockStyle.Top,ScrollBars=ScrollBars.Vertical,
+            var criteria=new TextBox{Multiline=true,ReadOnly=true,BorderStyle=BorderStyle.None,BackColor=BackColor,ForeColor=ForeColor,Height=70,Dock=DockStyle.Top,ScrollBars=ScrollBars.Vertical,
                 Text="Zdroj: "+job.Source+"\r\nZahrnout: "+job.Include+"   |   Vynechat: "+job.Exclude+"\r\n"+(job.Folder?(job.Recursive?"Včetně podsložek":"Bez podsložek"):"Jeden soubor")+" · Zkouška pouze čte seznam a metadata, nic neodesílá."};
-            layout.Controls.Add(when,0,1);
+            layout.Controls.Add(criteria,0,1);
             var result=new FlowLayoutPanel { AutoSize=true, Dock=DockStyle.Top, FlowDirection=FlowDirection.TopDown, WrapContents=false };
             result.Controls.Add(summary); result.Controls.Add(note); layout.Controls.Add(result,0,2);
             var controls=new FlowLayoutPanel { AutoSize=true, Dock=DockStyle.Top, WrapContents=true };

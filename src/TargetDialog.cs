@@ -34,29 +34,28 @@ namespace SelnoLia {
             original = Json.Clone(target); working = Json.Clone(target);
             Text = "Připojení a cílová složka · DravoNia"; Size = new Size(920, 720); MinimumSize = new Size(840, 390); StartPosition = FormStartPosition.CenterParent; Font = new Font("Segoe UI", 10);
             Icon = Ui.Logo;
-            var a = DialogLayout.Create(this);
+            layout = DialogLayout.Create(this);
 
-            layout = a;
             kind.Items.AddRange(new object[] { "DravoNia – připojené úložiště", "Sdílený odkaz přes DravoNia", "Místní / síťová složka", "Vlastní remote přes rclone" });
             name.AccessibleDescription = "Vlastní orientační označení, například OneDrive – projekty. Skutečnou složku vyberete níže.";
-            DialogLayout.Row(a, "Označení cíle", name);
-            DialogLayout.Row(a, "Typ cíle", kind);
-            DialogLayout.Row(a, "DravoNia", server);
-            DialogLayout.Row(a, "Uživatel / e-mail", login);
-            DialogLayout.Row(a, "Heslo", password);
+            DialogLayout.Row(layout, "Označení cíle", name);
+            DialogLayout.Row(layout, "Typ cíle", kind);
+            DialogLayout.Row(layout, "DravoNia", server);
+            DialogLayout.Row(layout, "Uživatel / e-mail", login);
+            DialogLayout.Row(layout, "Heslo", password);
             connect = Ui.Button("Přihlásit / obnovit účty", async () => await Connect());
-            DialogLayout.Row(a, "", remember);
-            DialogLayout.Row(a, "", connect);
-            DialogLayout.Row(a, "Účet úložiště", accounts, Ui.Button("Správa účtů na webu", () => Process.Start(CloudClient.ValidateOrigin(server.Text).AbsoluteUri)));
-            DialogLayout.Row(a, "Cílová složka", root, Ui.Button("Vybrat složku…", async () => await ChooseFolder()));
-            DialogLayout.Row(a, "Přijatý HTTPS odkaz", linkUrl, Ui.Button("Připojit / ověřit odkaz", async () => await ConnectLink()));
-            DialogLayout.Row(a, "Připojené odkazy", links, Ui.Button("Použít tento odkaz", async () => await SelectLink()));
-            DialogLayout.Row(a, "rclone.exe", exe, Ui.Button("Vybrat…", () => Pick(exe, "EXE|*.exe")));
-            DialogLayout.Row(a, "Šifrovaná rclone konfigurace", config, Ui.Button("Vybrat…", () => Pick(config, "Konfigurace|*.conf|Všechny soubory|*.*")));
-            DialogLayout.Row(a, "Heslo rclone konfigurace", configPassword);
-            DialogLayout.Row(a, "", status);
-            DialogLayout.Row(a, "", note);
-            DialogLayout.Finish(this, a, Save);
+            DialogLayout.Row(layout, "", remember);
+            DialogLayout.Row(layout, "", connect);
+            DialogLayout.Row(layout, "Účet úložiště", accounts, Ui.Button("Správa účtů na webu", () => Process.Start(CloudClient.ValidateOrigin(server.Text).AbsoluteUri)));
+            DialogLayout.Row(layout, "Cílová složka", root, Ui.Button("Vybrat složku…", async () => await ChooseFolder()));
+            DialogLayout.Row(layout, "Přijatý HTTPS odkaz", linkUrl, Ui.Button("Připojit / ověřit odkaz", async () => await ConnectLink()));
+            DialogLayout.Row(layout, "Připojené odkazy", links, Ui.Button("Použít tento odkaz", async () => await SelectLink()));
+            DialogLayout.Row(layout, "rclone.exe", exe, Ui.Button("Vybrat…", () => Pick(exe, "EXE|*.exe")));
+            DialogLayout.Row(layout, "Šifrovaná rclone konfigurace", config, Ui.Button("Vybrat…", () => Pick(config, "Konfigurace|*.conf|Všechny soubory|*.*")));
+            DialogLayout.Row(layout, "Heslo rclone konfigurace", configPassword);
+            DialogLayout.Row(layout, "", status);
+            DialogLayout.Row(layout, "", note);
+            DialogLayout.Finish(this, layout, Save);
 
             name.Text = target.Name; server.Text = target.ServerUrl; login.Text = target.LoginName; root.Text = string.IsNullOrEmpty(target.DisplayPath) ? target.Root : target.DisplayPath; exe.Text = target.RcloneExe; config.Text = target.ConfigFile;
             remember.Checked = !string.IsNullOrEmpty(target.ProtectedLoginPassword);
@@ -82,9 +81,9 @@ namespace SelnoLia {
             layout.RowStyles[row].SizeType = visible ? SizeType.AutoSize : SizeType.Absolute; layout.RowStyles[row].Height = visible ? 1 : 0;
         }
         private CloudClient Client() {
-            string root = CloudClient.ValidateOrigin(server.Text.Trim()).GetLeftPart(UriPartial.Authority);
-            if (root != working.ServerUrl) { working.ProtectedSession = ""; working.ProtectedLoginPassword = ""; working.CloudAccountId = ""; working.Root = ""; working.SharedLinkId = ""; } working.ServerUrl = root;
-            var c = new CloudClient(working); return c;
+            string origin = CloudClient.ValidateOrigin(server.Text.Trim()).GetLeftPart(UriPartial.Authority);
+            if (origin != working.ServerUrl) { working.ProtectedSession = ""; working.ProtectedLoginPassword = ""; working.CloudAccountId = ""; working.Root = ""; working.SharedLinkId = ""; } working.ServerUrl = origin;
+            return new CloudClient(working);
         }        private async Task Connect() { try {
             status.Text = "Ověřuji přihlášení a připojené účty…";
             var c = Client(); string user = login.Text.Trim(), secret = password.Text; bool keep = remember.Checked;

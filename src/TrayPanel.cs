@@ -385,9 +385,8 @@ namespace SelnoLia {
       }
       var menu = new ContextMenuStrip() { Renderer = new CloudMenuRenderer() };
       foreach (double duration in new[] { 1d, 2d, 4d, 8d, 0d }) {
-        double captured = duration;
         menu.Items.Add(duration > 0 ? "Pozastavit na " + duration + " h" : "Pozastavit na neurčito", null, (sender, args) => {
-          SharedTransferControls.Pause(store, captured); UpdateState();
+          SharedTransferControls.Pause(store, duration); UpdateState();
         });
       }
       menu.Items.Add("Pauza a limity…", null, (sender, args) => ModalAction(() => {

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace SelnoLia {
   public sealed class TraySummary : Control {
     int queued;
-    readonly Font caption=new Font("Segoe UI",8.2F),value=new Font("Segoe UI Semibold",19F),time=new Font("Segoe UI Semibold",12F);
+    readonly Font captionFont=new Font("Segoe UI",8.2F),valueFont=new Font("Segoe UI Semibold",19F),timeFont=new Font("Segoe UI Semibold",12F);
     string speed="0 B/s",count="0",eta="Měřím",state="";
     public TraySummary(){
       SetStyle(ControlStyles.UserPaint|ControlStyles.ResizeRedraw|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer,true);
@@ -29,16 +29,16 @@ namespace SelnoLia {
       using(var format=new StringFormat{Trimming=StringTrimming.EllipsisCharacter})
       for(int i=0;i<3;i++){
         using(var labelBrush=new SolidBrush(DesktopAppearance.Muted))
-          g.DrawString(labels[i],caption,labelBrush,new RectangleF(i*width+10,5,width-15,20),format);
+          g.DrawString(labels[i],captionFont,labelBrush,new RectangleF(i*width+10,5,width-15,20),format);
         using(var valueBrush=new SolidBrush(i==1?DesktopAppearance.Text:DesktopAppearance.Accent))
-          g.DrawString(labelValues[i],i==2?time:value,valueBrush,new RectangleF(i*width+10,29,width-15,Height-30),format);
+          g.DrawString(labelValues[i],i==2?timeFont:valueFont,valueBrush,new RectangleF(i*width+10,29,width-15,Height-30),format);
         if(i==1){using(var detailBrush=new SolidBrush(DesktopAppearance.Muted))
-          g.DrawString(queued+" ve frontě",caption,detailBrush,new RectangleF(i*width+10,60,width-15,18),format);}
+          g.DrawString(queued+" ve frontě",captionFont,detailBrush,new RectangleF(i*width+10,60,width-15,18),format);}
         if(i>0)using(var line=new Pen(DesktopAppearance.Line))g.DrawLine(line,i*width,9,i*width,Height-9);
       }
     }
     protected override void Dispose(bool disposing){
-      if(disposing){caption.Dispose();value.Dispose();time.Dispose();}base.Dispose(disposing);
+      if(disposing){captionFont.Dispose();valueFont.Dispose();timeFont.Dispose();}base.Dispose(disposing);
     }
   }
 }

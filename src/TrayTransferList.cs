@@ -82,21 +82,20 @@ namespace SelnoLia {
                 var kept = rows.Where(r => ids.Contains(r.Id)).ToList();
                 var existing = new HashSet<string>(kept.Select(r => r.Id));
                 rows.Clear(); rows.AddRange(kept);
-                var api = rows;
-                api.AddRange(next.Where(i => !existing.Contains(i.Id)).Select(i => cache[i.Id]));
+                rows.AddRange(next.Where(i => !existing.Contains(i.Id)).Select(i => cache[i.Id]));
                 contentHeight = rows.Sum(r => r.Height);
-                int yy = 0;
-                foreach (var r in rows) { if (r.Id == anchor) { scroll = yy + Math.Min(anchorOffset, r.Height - 1); break; } yy += r.Height; }
+                int top = 0;
+                foreach (var r in rows) { if (r.Id == anchor) { scroll = top + Math.Min(anchorOffset, r.Height - 1); break; } top += r.Height; }
                 if (!rows.Any(r => r.Id == focused)) focused = "";
                 ClampScroll(); Invalidate(); AccessibilityNotifyClients(AccessibleEvents.Reorder, -1);
             } else {
-                int yy = -scroll;
+                int top = -scroll;
                 foreach (var row in rows) {
                     if (changed.Contains(row.Id)) {
-                        var area = Rectangle.Intersect(ClientRectangle, new Rectangle(0, yy, Width - 9, row.Height));
+                        var area = Rectangle.Intersect(ClientRectangle, new Rectangle(0, top, Width - 9, row.Height));
                         if (area.Width > 0 && area.Height > 0) Invalidate(area);
                     }
-                    yy += row.Height;
+                    top += row.Height;
                 }
             }
             if (empty != emptyText) { empty = emptyText; if (rows.Count == 0) Invalidate(); }
@@ -245,7 +244,7 @@ namespace SelnoLia {
             public override AccessibleObject Parent { get { return list.AccessibilityObject; } }
             public override AccessibleRole Role { get { return AccessibleRole.ListItem; } }
             public override string Name { get { return row.Name + ", " + (row.Percent.HasValue ? row.Percent.Value + " procent, " : "") + row.Phase; } set { } }
-            public override int GetChildCount() { int n = (string.IsNullOrEmpty(row.SoloKey) ? 0 : 1) + (list.Share == null || TransferSharing.FileId(row.Id) == "" ? 0 : 1); return n; }
+            public override int GetChildCount() { return (string.IsNullOrEmpty(row.SoloKey) ? 0 : 1) + (list.Share == null || TransferSharing.FileId(row.Id) == "" ? 0 : 1); }
             public override AccessibleObject GetChild(int index) { if (index == 0 && !string.IsNullOrEmpty(row.SoloKey)) return new SoloAccessible(list, row); if (index != (string.IsNullOrEmpty(row.SoloKey) ? 0 : 1) || list.Share == null || TransferSharing.FileId(row.Id) == "") return null; return new ShareAccessible(list, row); }
             public override string DefaultAction { get { return row.Expanded ? "Sbalit podrobnosti" : "Rozbalit podrobnosti"; } }
             public override AccessibleStates State { get { return AccessibleStates.Selectable | AccessibleStates.Focusable | (row.Expanded ? AccessibleStates.Expanded : AccessibleStates.Collapsed) | (list.Focused && list.focused == row.Id ? AccessibleStates.Focused : AccessibleStates.None); } }
@@ -253,7 +252,7 @@ namespace SelnoLia {
             public override void DoDefaultAction() { list.FocusItem(row.Id); list.ToggleDetails(row.Id); }
         }
         sealed class ShareAccessible : AccessibleObject {
-            readonly TrayTransferList list; readonly Row row; public ShareAccessible(TrayTransferList value, Row item) { list = value; row = item; }
+            readonly TrayTransferList list; readonly Row row; public ShareAccessible(TrayTransferList control, Row value) { list = control; row = value; }
             public override AccessibleRole Role { get { return AccessibleRole.PushButton; } }
             public override string Name { get { return "Sdílet odkaz: " + row.Name; } set { } }
             public override string DefaultAction { get { return "Vytvořit sdílený odkaz"; } }
